@@ -357,7 +357,6 @@ public static class Compatibility
         fullName[(fullName.LastIndexOf('-') + 1)..].Replace('_', ' ');
 
     /// <summary>One step-aside trigger: the installed package and the rule it fired.</summary>
-    public sealed record StepAsideHit(string FullName, OverlapRule Rule);
 
     /// <summary>
     /// Whether a package is one the launcher manages itself. Jotunn, BepInEx and MidgardPlus

@@ -804,7 +804,7 @@ public static class FeatureCatalog
     /// On for a flag setting that is on and for any other setting set away from vanilla, because for
     /// those the switch is the value being put somewhere else.
     /// </summary>
-    public static bool IsOn(ConfigEntry e) => e.Kind == SettingKind.Bool ? e.BoolValue : DiffersFromVanilla(e);
+    public static bool IsOn(ConfigEntry e) => e.Kind == SettingKind.Toggle ? e.BoolValue : DiffersFromVanilla(e);
 
     /// <summary>
     /// Who decides this setting's value in a multiplayer session: the server for a synced setting, the
@@ -1009,5 +1009,5 @@ public static class FeatureCatalog
     public static int AtGameValueCount(IEnumerable<FeatureState> states) => states.Count(s => s.AtGameValue);
 
     /// <summary>How many of the given settings are switches that are on.</summary>
-    public static int OnInSection(IEnumerable<ConfigEntry> entries) => entries.Count(e => e.Kind == SettingKind.Bool && e.BoolValue);
+    public static int OnInSection(IEnumerable<ConfigEntry> entries) => entries.Count(e => e.Kind == SettingKind.Toggle && e.BoolValue);
 }

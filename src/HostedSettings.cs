@@ -87,7 +87,7 @@ public static class HostedSettings
                 added++;
             }
 
-            file.Save(indented: true);
+            file.Save(recordInLock: false);
             return File.ReadAllText(path);
         }
         finally

@@ -1,5 +1,3 @@
-using System.Windows;
-using MidgardPlusLauncher.Dialogs;
 
 namespace MidgardPlusLauncher.Core;
 

@@ -416,7 +416,7 @@ public static class ProfileImport
 
                 var marker = new OtherModInstaller.Marker(
                     mod.FullName, mod.Version ?? "unknown", DateTimeOffset.Now,
-                    HasPatchers: hasPatcher);
+                    HasPatchers: hasPatcher, SkippedFiles: 0);
                 File.WriteAllText(Path.Combine(pluginTarget, "installed-by-MidgardPlusLauncher.json"),
                     JsonSerializer.Serialize(marker, new JsonSerializerOptions { WriteIndented = true }));
                 installed++;

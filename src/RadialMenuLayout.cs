@@ -2,8 +2,6 @@ using System.Text.Json;
 
 namespace MidgardPlusLauncher.Core;
 
-public enum RadialSlotKind { Action, Function, Item, Spacer }
-
 /// <summary>One slot on the radial menu.</summary>
 public sealed class RadialSlot
 {

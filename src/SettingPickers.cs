@@ -476,26 +476,3 @@ public class RadialButton
     public string Raw { get; set; } = "";
     public bool Valid { get; set; } = true;
 }
-
-public class SettingPicker
-{
-    public SettingPicker(string section, string key, PickerKind kind, IReadOnlyList<string> options,
-                         string hint, string emptyText, IReadOnlyDictionary<string, string>? labels = null)
-    {
-        Section = section;
-        Key = key;
-        Kind = kind;
-        Options = options;
-        Hint = hint;
-        EmptyText = emptyText;
-        Labels = labels;
-    }
-    public string Section { get; }
-    public string Key { get; }
-    public PickerKind Kind { get; }
-    public IReadOnlyList<string> Options { get; }
-    public string Hint { get; }
-    public string EmptyText { get; }
-    // Options whose writing is a code on purpose, with the readable name in brackets. Null means still readable on its own.
-    public IReadOnlyDictionary<string, string>? Labels { get; }
-}

@@ -1,8 +1,7 @@
 using System.IO; using System.Text; using System.Text.RegularExpressions; using System.Security.Cryptography; using System.Collections; namespace MidgardPlusLauncher.Core;
 public enum VanillaRoute{Doorstop,RenamedLoader,AlreadyOff,Manager,NoMods}
 public enum Staleness{Current,BeforeValheim10,Abandoned}public enum ScopeFilter{All,Server,Yours,FollowsServer,Keys}public enum FeatureFilter{All,On,Off,New,Server,Yours,AtGameValue,Adjusted}public enum FeatureScope{Server,Yours,FollowsServer}public enum SettingKind{Toggle,Number,Choice,Text}
-public enum PickerKind{NameMultipliers,MultiSelect,NameList,RadialButtons}
-public enum RadialAction{Key,Method,Toggle,Step}public enum RadialSlotKind{Back,BuiltIn,Extra,Keys}
+public enum RadialSlotKind{Back,BuiltIn,Extra,Keys}
 public enum SettingScope{Server,Yours,FollowsServer,Key}
 public enum LauncherSide{Player,Server}
 public enum CopyPlan{RunningInstalled,NotInstalled,InstalledIsOlder,InstalledIsSame,InstalledIsNewer}

@@ -15,7 +15,7 @@ public sealed record ValheimProcess(
     string Name,
     string? Path,
     string? CommandLine,
-    bool ForServer)
+    bool ForServer = false)
 {
     /// <summary>The folder the executable runs from. Null when the path is unknown.</summary>
     public string? Folder => Path is null ? null : System.IO.Path.GetDirectoryName(Path);

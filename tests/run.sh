@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds the solution and runs every test.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dotnet build MidgardPlusLauncher.sln
+dotnet test MidgardPlusLauncher.sln --no-build
