@@ -1,5 +1,7 @@
 using System.Runtime.CompilerServices;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MidgardPlusLauncher.Tests;
 
 // Every test points the launcher's data folder (LocalApplicationData: XDG_DATA_HOME here) at a
