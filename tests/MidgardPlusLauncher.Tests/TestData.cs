@@ -33,4 +33,11 @@ static class TestData
         File.WriteAllText(path, text);
         return path;
     }
+
+    // Reports at once, in order, unlike Progress<T>.
+    public sealed class Steps : IProgress<InstallStep>
+    {
+        public readonly List<InstallStep> All = new();
+        public void Report(InstallStep value) => All.Add(value);
+    }
 }
