@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Runtime.CompilerServices;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -40,4 +41,19 @@ static class TestData
         public readonly List<InstallStep> All = new();
         public void Report(InstallStep value) => All.Add(value);
     }
+
+    // A zip at the path holding each (name, text) entry.
+    public static string Zip(string path, params (string Name, string Text)[] entries)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var archive = ZipFile.Open(path, ZipArchiveMode.Create);
+        foreach (var (name, text) in entries)
+            using (var w = new StreamWriter(archive.CreateEntry(name).Open())) w.Write(text);
+        return path;
+    }
+
+    // A Thunderstore package entry as the catalogue holds it.
+    public static ThunderstorePackage Package(string fullName, string version, params string[] dependencies) =>
+        new(fullName[..fullName.LastIndexOf('-')], fullName[(fullName.LastIndexOf('-') + 1)..], version, "", $"https://thunderstore.io/package/download/{fullName.Replace('-', '/')}/{version}/",
+            "", 0, DateTimeOffset.UnixEpoch, false, [], dependencies);
 }
