@@ -84,9 +84,9 @@ public partial class App : Application
 
             string replaceFile = current;
             string downloaded = await SelfUpdate.DownloadAsync(release, Path.GetDirectoryName(current)!);
-            if (SelfUpdate.InstallAndRestart(replaceFile, downloaded, AppRegistration.Version, closeNow: false))
+            if (SelfUpdate.InstallAndRestart(replaceFile, downloaded, AppRegistration.Version, restart: false))
             {
-                try { Shortcuts.FixAll(AppRegistration.PreferredShortcutTarget, AppRegistration.InstalledVersion != null, release.Version, removeInLanguageDecoys: true, log: SelfUpdate.Log); } catch { }
+                try { Shortcuts.FixAll(AppRegistration.PreferredShortcutTarget, AppRegistration.InstalledVersion != null, release.Version, refreshAll: true, log: SelfUpdate.Log); } catch { }
             }
             SelfUpdate.Log("quiet: updated to " + release.Version + " at " + current);
             return 10;

@@ -137,10 +137,10 @@ public partial class MainWindow : Window
                     Lang.S("Asked it to close. If it's still open after 10 seconds, it gets forced shut."));
                 StopResult r = await ValheimProcesses.CloseGameAsync(v, GameCloseWait);
                 SelfUpdate.Log($"processes: {r.Outcome}: {r.Detail}");
-                bool bad = r.Outcome is StopOutcome.TimedOut or StopOutcome.Failed;
+                bool bad = r.Outcome is StopOutcome.StillRunning or StopOutcome.Denied;
                 (bad ? problems : ok).Add(r.Outcome switch
                 {
-                    StopOutcome.Closed or StopOutcome.NoConsole => Lang.S("closed Valheim"),
+                    StopOutcome.ClosedNicely or StopOutcome.Gone => Lang.S("closed Valheim"),
                     StopOutcome.Forced => Lang.S("force closed Valheim"),
                     _ => r.Detail,
                 });
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
                     Lang.S("Sent Ctrl+C. Waiting for it to save the world and shut down. This can take a minute."));
                 StopResult r = await ValheimProcesses.StopServerSafelyAsync(v, ServerSaveWait);
                 SelfUpdate.Log($"processes: {r.Outcome}: {r.Detail}");
-                if (r.Outcome is StopOutcome.Closed or StopOutcome.NoConsole)
+                if (r.Outcome is StopOutcome.ClosedNicely or StopOutcome.Gone)
                     ok.Add(Lang.S("stopped the server{0} safely", Worlds(v)));
                 else
                     serverProblems.Add((v, r.Detail));
