@@ -42,6 +42,61 @@ public static class Lang
 
     private static Dictionary<string, string>? _ruByEnglish;
 
+    static Lang()
+    {
+        En = new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            ["dlg.chooseGameFirst"] = "Choose your Valheim folder on Home first: the one with valheim.exe in it.",
+            ["dlg.chooseServerFirst"] = "Choose your server's folder on Home first: the one with valheim_server.exe in it.",
+            ["busy.installing"] = "Installing MidgardPlus",
+            ["busy.starting"] = "Starting...",
+            ["status.installDone.game"] = "MidgardPlus is installed. Press Play to start Valheim with it.",
+            ["status.installDone.server"] = "MidgardPlus is installed on the server. Start the server the way you always do; the mod loads with it.",
+            ["dlg.installFailed"] = "The install did not finish: {0}\n\nNothing half-done was left in the game folder. Check your connection and try again.",
+            ["status.installFailed"] = "The install did not finish.",
+            ["shortcut.place.StartMenu"] = "Start menu",
+            ["shortcut.place.Desktop"] = "desktop",
+            ["shortcut.place.Taskbar"] = "taskbar",
+            ["shortcut.place.StartPins"] = "Start pin",
+            ["doing.installing"] = "installing",
+            ["doing.playing"] = "playing",
+        };
+        Ru = new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            ["dlg.chooseGameFirst"] = "Сначала выбери папку Valheim на главной: ту, где лежит valheim.exe.",
+            ["dlg.chooseServerFirst"] = "Сначала выбери папку сервера на главной: ту, где лежит valheim_server.exe.",
+            ["busy.installing"] = "Установка MidgardPlus",
+            ["busy.starting"] = "Начинаем...",
+            ["status.installDone.game"] = "MidgardPlus установлен. Нажми «Играть», чтобы запустить Valheim с ним.",
+            ["status.installDone.server"] = "MidgardPlus установлен на сервер. Запусти сервер как обычно, мод загрузится вместе с ним.",
+            ["dlg.installFailed"] = "Установка не завершилась: {0}\n\nНичего недоделанного в папке игры не осталось. Проверь соединение и попробуй ещё раз.",
+            ["status.installFailed"] = "Установка не завершилась.",
+            ["shortcut.place.StartMenu"] = "меню «Пуск»",
+            ["shortcut.place.Desktop"] = "рабочий стол",
+            ["shortcut.place.Taskbar"] = "панель задач",
+            ["shortcut.place.StartPins"] = "закрепление в «Пуске»",
+            ["doing.installing"] = "установкой",
+            ["doing.playing"] = "игрой",
+        };
+        var features = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var f in FeatureCatalog.All)
+        {
+            features.TryAdd(f.NameEn, f.NameRu);
+            features.TryAdd(f.LineEn, f.LineRu);
+        }
+        for (int i = 0; i < FeatureCatalog.Groups.Count; i++) features.TryAdd(FeatureCatalog.Groups[i], FeatureCatalog.GroupsRu[i]);
+        RuFeatureText = features;
+        RuScopeText = new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            ["All"] = "Все",
+            ["Server"] = "Сервер",
+            ["Yours"] = "Твои",
+            ["Follows the server"] = "Как на сервере",
+            ["Keys"] = "Клавиши",
+            ["Other settings"] = "Другие настройки",
+        };
+    }
+
     /// <summary>Which language the next window is drawn in.</summary>
     public static string Current { get; private set; } = English;
 
