@@ -243,6 +243,8 @@ public static class HostedInstaller
         File.Copy(dll, Path.Combine(dir, "MidgardPlus.dll"), overwrite: true);
         if (ModInstaller.FindFile(midRoot, "midgardplus-settings.json") is { } settings)
             File.Copy(settings, Path.Combine(dir, "midgardplus-settings.json"), overwrite: true);
+        if (ModInstaller.FindFile(midRoot, WhatsNew.ChangelogName) is { } changelog)
+            File.Copy(changelog, Path.Combine(dir, WhatsNew.ChangelogName), overwrite: true);
         if (version != "latest") File.WriteAllText(ValheimLocator.VersionMarker(staged), version);
 
         // The layout is the same one the launcher gives a home install, so the same defaults

@@ -57,4 +57,39 @@ static class TestData
     public static ThunderstorePackage Package(string fullName, string version, params string[] dependencies) =>
         new(fullName[..fullName.LastIndexOf('-')], fullName[(fullName.LastIndexOf('-') + 1)..], version, "", $"https://thunderstore.io/package/download/{fullName.Replace('-', '/')}/{version}/",
             "", 0, DateTimeOffset.UnixEpoch, false, [], dependencies);
+
+    // The folder the stand-in for the launcher's web servers (stubs/Sites, started by tests/run.sh) serves.
+    public static string Sites =>
+        Environment.GetEnvironmentVariable("MIDGARDPLUS_SITES_FOLDER") is { Length: > 0 } folder && Environment.GetEnvironmentVariable(ModInstaller.ThunderstoreOverrideVariable) is { Length: > 0 }
+            ? folder
+            : throw new InvalidOperationException("The stand-in for the launcher's web servers is not running: run the tests with tests/run.sh.");
+
+    // A package zip the stand-in serves, with its manifest.json, and nothing else of that package.
+    public static void Publish(string fullName, string version, params (string Name, string Text)[] entries)
+    {
+        var name = fullName[(fullName.LastIndexOf('-') + 1)..];
+        Zip(Path.Combine(Sites, $"{fullName}-{version}.zip"),
+            entries.Append(("manifest.json", $$"""{"name":"{{name}}","version_number":"{{version}}","description":"{{name}} for tests","dependencies":[]}""")).ToArray());
+    }
+
+    // Empties the stand-in's folder.
+    public static void Unpublish()
+    {
+        foreach (var file in Directory.GetFiles(Sites)) File.Delete(file);
+    }
+
+    // BepInEx, Jotunn and the given MidgardPlus release, as Thunderstore serves them.
+    public static void PublishModSetup(string version = "1.5.0")
+    {
+        Unpublish();
+        Publish("denikson-BepInExPack_Valheim", "5.4.2350", ("BepInExPack_Valheim/winhttp.dll", "loader"),
+            ("BepInExPack_Valheim/doorstop_config.ini", "[General]\nenabled = true\n"), ("BepInExPack_Valheim/BepInEx/core/BepInEx.dll", "core"));
+        Publish("ValheimModding-Jotunn", "2.30.0", ("plugins/Jotunn.dll", "jotunn"));
+        PublishMidgardPlus(version);
+    }
+
+    public static void PublishMidgardPlus(string version) =>
+        Publish("SoldeTo-MidgardPlus", version, ("plugins/MidgardPlus/MidgardPlus.dll", "mod " + version),
+            ("plugins/MidgardPlus/midgardplus-settings.json", $$"""{"version":"{{version}}","settings":[{"section":"1 - A","key":"Speed multiplier","type":"Single","default":"2"},{"section":"1 - A","key":"Compass","type":"Boolean","default":"true","vanilla":"false"}]}"""),
+            ("CHANGELOG.md", $"# Changelog\n## v{version}\n- Added `Compass`\n"));
 }

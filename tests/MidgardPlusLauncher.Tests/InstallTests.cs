@@ -1,0 +1,81 @@
+namespace MidgardPlusLauncher.Tests;
+
+// Installing MidgardPlus end to end, through the stand-in for Thunderstore.
+public class InstallTests
+{
+    static string Game()
+    {
+        var game = TestData.Folder("game");
+        TestData.Write(game, "valheim.exe");
+        return game;
+    }
+
+    [Fact]
+    public async Task InstallAsync_lays_out_BepInEx_Jotunn_and_MidgardPlus_with_settings_at_the_game_values()
+    {
+        TestData.PublishModSetup("1.5.0");
+        var game = Game();
+        var steps = new TestData.Steps();
+
+        await new ModInstaller().InstallAsync(game, steps);
+
+        Assert.True(ValheimLocator.BepInExInstalled(game) && ValheimLocator.JotunnInstalled(game));
+        Assert.True(File.Exists(Path.Combine(game, "doorstop_config.ini")));
+        Assert.Equal(new[] { "CHANGELOG.md", "MidgardPlus.dll", "installed-version.txt", "midgardplus-settings.json" },
+            Directory.GetFiles(ValheimLocator.PluginDir(game)).Select(Path.GetFileName).Order(StringComparer.Ordinal));
+        Assert.Equal("1.5.0", ValheimLocator.InstalledModVersion(game));
+        Assert.Equal(new[] { ("Speed multiplier", "1"), ("Compass", "false") }, BepInExConfig.Load(ValheimLocator.ConfigPath(game)).Entries.Select(e => (e.Key, e.Value)));
+        Assert.Equal(new[] { "1.5.0" }, WhatsNew.InstalledVersions(game));
+        Assert.Contains(steps.All, s => s.Detail == "1.5.0");
+        Assert.Equal(VanillaRoute.Doorstop, VanillaPlay.LoaderState(game));
+    }
+
+    [Fact]
+    public async Task Updating_brings_the_newer_release_and_keeps_the_players_settings()
+    {
+        TestData.PublishModSetup("1.5.0");
+        var game = Game();
+        await new ModInstaller().InstallAsync(game, new TestData.Steps());
+        var model = SettingsModel.Load(game);
+        model.Entries.Single(e => e.Key == "Compass").Value = "true";
+        model.Save();
+
+        TestData.PublishMidgardPlus("1.6.0");
+        Assert.Equal("1.6.0", (await new ModInstaller().LatestModAsync()).Version);
+        await new ModInstaller().InstallAsync(game, new TestData.Steps());
+
+        Assert.Equal("1.6.0", ValheimLocator.InstalledModVersion(game));
+        Assert.Equal("mod 1.6.0", File.ReadAllText(Path.Combine(ValheimLocator.PluginDir(game), "MidgardPlus.dll")));
+        Assert.Equal("true", SettingsModel.Load(game).Entries.Single(e => e.Key == "Compass").Value);
+    }
+
+    [Fact]
+    public async Task StageAsync_lays_out_the_same_files_for_a_server()
+    {
+        TestData.PublishModSetup("1.5.0");
+        var work = TestData.Folder();
+
+        var (staged, version) = await HostedInstaller.StageAsync(work, new TestData.Steps());
+
+        Assert.Equal("1.5.0", version);
+        Assert.Equal(new[] { "BepInEx/config/midgardplus.cfg", "BepInEx/core/BepInEx.dll", "BepInEx/plugins/Jotunn.dll", "BepInEx/plugins/MidgardPlus/CHANGELOG.md",
+                             "BepInEx/plugins/MidgardPlus/MidgardPlus.dll", "BepInEx/plugins/MidgardPlus/installed-version.txt",
+                             "BepInEx/plugins/MidgardPlus/midgardplus-settings.json", "doorstop_config.ini", "winhttp.dll" },
+            Directory.GetFiles(staged, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(staged, f).Replace('\\', '/')).Order(StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public async Task Without_a_MidgardPlus_release_the_install_fails_plainly_and_leaves_the_game_as_it_was()
+    {
+        TestData.PublishModSetup("1.5.0");
+        File.Delete(Path.Combine(TestData.Sites, "SoldeTo-MidgardPlus-1.5.0.zip"));
+        var game = Game();
+
+        var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => new ModInstaller().InstallAsync(game, new TestData.Steps()));
+
+        Assert.Equal("Thunderstore has no MidgardPlus release to install (it answered 404).", failure.Message);
+        Assert.Equal(new[] { "valheim.exe" }, Directory.GetFileSystemEntries(game).Select(Path.GetFileName));
+        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => new ModInstaller().DownloadAsync("https://thunderstore.io/package/download/A/B/1.0.0/", Path.Combine(TestData.Folder(), "x.zip")));
+        Assert.EndsWith("/package/download/A/B/1.0.0/ failed: the server answered 404.", missing.Message);
+    }
+}
