@@ -35,6 +35,7 @@ public partial class MainWindow
     private IEnumerable<(string Key, string Title, Action<StackPanel> Build)> Pages()
     {
         yield return (TourPages.Home, Lang.S("Home"), BuildHome);
+        foreach (var page in SettingsPages()) yield return page;
         yield return (TourPages.MyServer, Lang.S("My server"), BuildMyServer);
         yield return (TourPages.Support, Lang.S("Help and tools"), BuildSupport);
     }
@@ -89,7 +90,7 @@ public partial class MainWindow
         NavPanel.Children.Clear();
         foreach (var (key, title, _) in Pages())
         {
-            var b = Btn(title, () => ShowPage(key));
+            var b = Btn(title, () => { SearchBox.Text = ""; ShowPage(key); });
             b.Tag = key;
             b.HorizontalAlignment = HorizontalAlignment.Stretch;
             NavPanel.Children.Add(b);

@@ -83,4 +83,18 @@ public class PickerTests
         Assert.Null(KeyNames.FromWpfKey("ImeConvert"));
         Assert.True(KeyNames.IsKeybind(new ConfigEntry { TypeName = "KeyboardShortcut" }));
     }
+
+    [Fact]
+    public void Find_gives_a_picker_only_to_a_text_setting_it_names_and_text_settings_get_their_hint()
+    {
+        var picker = SettingPickers.Find(new ConfigEntry { Section = "0 - features", Key = "never step aside for", TypeName = "String" })!;
+        Assert.Equal(PickerKind.MultiSelect, picker.Kind);
+        Assert.Equal(SettingPickers.StepAsideLabels["craft_chests"], picker.LabelFor("craft_chests"));
+        Assert.Equal("unknown", picker.LabelFor("unknown"));
+        Assert.NotNull(SettingPickers.Find(new ConfigEntry { Section = "5 - Production", Key = "Crop grow times" }));
+        Assert.Null(SettingPickers.Find(new ConfigEntry { Section = "5 - Production", Key = "Crop grow times", TypeName = "Single" }));
+        Assert.Null(SettingPickers.Find(new ConfigEntry { Section = "6 - World", Key = "Crop grow times", TypeName = "String" }));
+        Assert.Equal("Empty: no Discord. Paste a webhook link", SettingPickers.TextHintFor("discord webhook url"));
+        Assert.NotEqual(SettingPickers.TextHintFor("Discord webhook URL"), SettingPickers.TextHintFor("Some text"));
+    }
 }

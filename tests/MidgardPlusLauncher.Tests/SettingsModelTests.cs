@@ -139,7 +139,7 @@ public class SettingsModelTests
 
         var only = Assert.Single(states);
         Assert.Equal(("companions", false, true), (only.Feature.Id, only.IsNew, only.On));
-        Assert.Equal(1, FeatureCatalog.OnCount(states));
+        Assert.Equal((1, 1), (FeatureCatalog.OnCount(states), FeatureCatalog.AtGameValueCount(states)));
     }
 
     [Fact]
