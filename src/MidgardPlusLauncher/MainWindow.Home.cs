@@ -28,6 +28,9 @@ public partial class MainWindow
         page.Children.Add(Line(scan.HasBepInEx ? Lang.S("BepInEx is installed.") : Lang.S("BepInEx is not installed yet."), "Muted"));
         page.Children.Add(Line(scan.HasJotunn ? Lang.S("Jotunn is installed.") : Lang.S("Jotunn is not installed yet."), "Muted"));
         if (_thankFor is not null) page.Children.Add(Line(Support.ThanksLine(_thankFor), "Gold"));
+        if (_model is not null && CheckWhatsNew() is { New.Count: > 0 } news)
+            page.Children.Add(Row(Line(Lang.S("{0} new settings came with MidgardPlus {1}", news.New.Count, news.ModVersion), "Gold"),
+                Btn(Lang.S("What's new"), () => ShowPage(TourPages.WhatsNew))));
 
         var conflicts = KnownConflicts.Find(scan);
         if (conflicts.Count == 0) return;

@@ -35,6 +35,11 @@ public partial class MainWindow
     private IEnumerable<(string Key, string Title, Action<StackPanel> Build)> Pages()
     {
         yield return (TourPages.Home, Lang.S("Home"), BuildHome);
+        if (_model is not null)
+        {
+            yield return (TourPages.Presets, Lang.S("Presets"), BuildPresets);
+            yield return (TourPages.WhatsNew, Lang.S("What's new"), BuildWhatsNew);
+        }
         foreach (var page in SettingsPages()) yield return page;
         yield return (TourPages.MyServer, Lang.S("My server"), BuildMyServer);
         yield return (TourPages.Support, Lang.S("Help and tools"), BuildSupport);

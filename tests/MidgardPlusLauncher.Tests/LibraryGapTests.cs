@@ -72,6 +72,10 @@ public class LibraryGapTests
         Assert.Equal(new[] { "1.2.0", "1.1.0" }, entries.Select(e => e.Version));
         Assert.Equal("•  Added Fresh and more continued", entries[0].Lines.Single());
         Assert.Equal("1.1.0", Assert.Single(WhatsNew.Between(md, "", "1.1.0")).Version);
+        var game = TestData.Folder();
+        TestData.Write(ValheimLocator.PluginDir(game), WhatsNew.ChangelogName, md);
+        Assert.Equal("•  Added `Fresh` and more continued", WhatsNew.ReadInstalled(game, "1.1.0", "1.2.0", keepCode: true).Single().Lines.Single());
+        Assert.Empty(WhatsNew.ReadInstalled(TestData.Folder(), "1.1.0", "1.2.0"));
 
         var spans = WhatsNew.LinkSettings("Added `Fresh` and `nothing`.", new[] { "fresh" });
         Assert.Equal(new[] { new ChangelogSpan("Added ", null), new ChangelogSpan("Fresh", "fresh"), new ChangelogSpan(" and nothing.", null) }, spans);
