@@ -40,6 +40,12 @@ public partial class MainWindow
             yield return (TourPages.Presets, Lang.S("Presets"), BuildPresets);
             yield return (TourPages.WhatsNew, Lang.S("What's new"), BuildWhatsNew);
         }
+        if (ValheimLocator.IsValheimFolder(_gamePath))
+        {
+            yield return (TourPages.OtherMods, Lang.S("Mods"), BuildMods);
+            yield return (TourPages.Import, Lang.S("Import"), BuildImport);
+            yield return (TourPages.ModSettings, Lang.S("Mod settings"), BuildModSettings);
+        }
         foreach (var page in SettingsPages()) yield return page;
         yield return (TourPages.MyServer, Lang.S("My server"), BuildMyServer);
         yield return (TourPages.Support, Lang.S("Help and tools"), BuildSupport);

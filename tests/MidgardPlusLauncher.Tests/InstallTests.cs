@@ -78,4 +78,28 @@ public class InstallTests
         var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => new ModInstaller().DownloadAsync("https://thunderstore.io/package/download/A/B/1.0.0/", Path.Combine(TestData.Folder(), "x.zip")));
         Assert.EndsWith("/package/download/A/B/1.0.0/ failed: the server answered 404.", missing.Message);
     }
+
+    [Fact]
+    public async Task Other_mods_and_a_modpack_download_from_Thunderstore_and_install_with_their_configs()
+    {
+        TestData.Unpublish();
+        TestData.Publish("Some-Lib", "2.0.0", ("plugins/Lib.dll", "lib"));
+        TestData.Publish("Some-Pack", "1.0.0", ("config/lib.cfg", "from the pack"), ("README.md", "pack"));
+        var game = Game();
+        TestData.Write(game, "winhttp.dll");
+        Directory.CreateDirectory(Path.Combine(game, "BepInEx", "core"));
+        var lib = TestData.Package("Some-Lib", "2.0.0");
+        var pack = TestData.Package("Some-Pack", "1.0.0", "Some-Lib-2.0.0");
+
+        await OtherModInstaller.InstallAsync(game, [lib], new TestData.Steps());
+        Assert.Equal("lib", File.ReadAllText(Path.Combine(OtherModInstaller.PluginFolderFor(game, "Some-Lib")!, "Lib.dll")));
+
+        var result = await OtherModInstaller.InstallPackAsync(game, pack, [lib], ["Some-Lib"], new TestData.Steps());
+
+        Assert.Equal(new[] { "Some-Lib" }, result.Installed);
+        Assert.Equal(1, result.Configs!.Copied);
+        Assert.Equal("from the pack", File.ReadAllText(Path.Combine(game, "BepInEx", "config", "lib.cfg")));
+        Assert.Equal("Some-Pack", OtherModInstaller.ReadMarker(OtherModInstaller.PluginFolderFor(game, "Some-Lib")!)!.Pack);
+        Assert.Equal(new[] { "Some-Lib" }, OtherModInstaller.UninstallPack(game, OtherModInstaller.PluginFolderFor(game, "Some-Pack")!));
+    }
 }
