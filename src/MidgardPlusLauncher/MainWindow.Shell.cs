@@ -59,6 +59,7 @@ public partial class MainWindow
         _side = _sides.Current;
         UseGame(_sides.FolderFor(_side) ?? ValheimLocator.Find() ?? "");
         StartTour(TourSteps.Plan(TourSteps.All, TourState.SeenVersion(), AppRegistration.Version));
+        await HousekeepingAsync();
         await RefreshProcessesAsync();
         await KnownConflicts.RefreshAsync();
         try { _latest = (await new ModInstaller().LatestModAsync()).Version; }

@@ -73,7 +73,9 @@ public class GameTests
     [Fact]
     public void ValheimPlusMigrator_turns_percentages_into_multipliers_clamps_averages_and_lists_the_rest()
     {
-        var cfg = ValheimPlusMigrator.ReadLines("""
+        var game = TestData.Folder();
+        Assert.Null(ValheimPlusMigrator.FindConfig(game));
+        TestData.Write(game, "BepInEx/config/" + ValheimPlusMigrator.FileName, """
             [Items]
             enabled = true
             itemStackMultiplier = 100
@@ -89,8 +91,8 @@ public class GameTests
             enabled = true
             [Wagon]
             enabled = false
-            """.Split('\n'));
-        var report = ValheimPlusMigrator.Plan("/x/valheim_plus.cfg", cfg);
+            """);
+        var report = ValheimPlusMigrator.Plan(ValheimPlusMigrator.FindConfig(game)!);
 
         var by = report.Applied.ToDictionary(m => m.Setting);
         Assert.Equal("2", by["Stack size multiplier"].Value);

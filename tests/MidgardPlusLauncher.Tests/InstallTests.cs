@@ -102,4 +102,37 @@ public class InstallTests
         Assert.Equal("Some-Pack", OtherModInstaller.ReadMarker(OtherModInstaller.PluginFolderFor(game, "Some-Lib")!)!.Pack);
         Assert.Equal(new[] { "Some-Lib" }, OtherModInstaller.UninstallPack(game, OtherModInstaller.PluginFolderFor(game, "Some-Pack")!));
     }
+
+    [Fact]
+    public async Task The_launcher_updates_itself_from_its_feed_and_refuses_a_file_that_does_not_match_the_checksum()
+    {
+        TestData.Unpublish();
+        var site = Environment.GetEnvironmentVariable(ModInstaller.ThunderstoreOverrideVariable)!;
+        var newer = TestData.Write(TestData.Sites, "MidgardPlusLauncher-9.0.0.exe", "launcher 9.0.0");
+        void Feed(string sha) => File.WriteAllText(Path.Combine(TestData.Sites, "launcher.json"),
+            $$"""{"version":"9.0.0","sha256":"{{sha}}","url":"{{site}}/MidgardPlusLauncher-9.0.0.exe","notes":"Faster."}""");
+        Feed(SelfUpdate.Sha256Of(newer));
+        var dir = TestData.Folder("app");
+        var current = TestData.Write(dir, "MidgardPlusLauncher.exe", "launcher 1.5.16");
+        Environment.SetEnvironmentVariable(SelfUpdate.FeedOverrideVariable, site + "/launcher.json");
+        try
+        {
+            var release = (await SelfUpdate.CheckAsync())!;
+            Assert.Equal(("9.0.0", "Faster."), (release.Version, release.Notes));
+            Assert.True(VersionOrder.IsNewer(release.Version, AppRegistration.Version));
+
+            var downloaded = await SelfUpdate.DownloadAsync(release, dir);
+            Assert.Equal(Path.Combine(dir, SelfUpdate.NewName), downloaded);
+            Assert.True(SelfUpdate.InstallAndRestart(current, downloaded, AppRegistration.Version, restart: false));
+            Assert.Equal("launcher 9.0.0", File.ReadAllText(current));
+            await SelfUpdate.CleanUpAsync(current);
+            Assert.Equal(new[] { "MidgardPlusLauncher.exe" }, Directory.GetFiles(dir).Select(Path.GetFileName));
+
+            Feed(new string('0', 64));
+            var failure = await Assert.ThrowsAsync<InvalidDataException>(async () => await SelfUpdate.DownloadAsync((await SelfUpdate.CheckAsync())!, dir));
+            Assert.StartsWith("The download does not match the checksum published with it, so it was deleted.", failure.Message);
+            Assert.False(File.Exists(Path.Combine(dir, SelfUpdate.NewName)));
+        }
+        finally { Environment.SetEnvironmentVariable(SelfUpdate.FeedOverrideVariable, null); }
+    }
 }

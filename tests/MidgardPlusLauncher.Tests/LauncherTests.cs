@@ -136,7 +136,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void Support_thanks_once_a_version_never_for_latest_or_unknown_and_reads_its_cache()
+    public async Task Support_thanks_once_a_version_never_for_latest_or_unknown_and_falls_back_to_its_cache()
     {
         var version = "9.9." + Guid.NewGuid().GetHashCode();
         Assert.True(Support.ShouldThank(version));
@@ -145,7 +145,7 @@ public class LauncherTests
         Assert.False(Support.ShouldThank("latest") || Support.ShouldThank("unknown") || Support.ShouldThank(" "));
 
         TestData.Write(LauncherCopies.DataDir, "supporters.json", """{"goal":{"current":3,"target":10,"text":"Server"},"supporters":[{"name":"Ada"}]}""");
-        var feed = Support.ReadCache()!;
+        var feed = (await Support.FetchSupportersAsync())!;
         Assert.Equal(("Ada", 10.0), (feed.Supporters.Single().Name, feed.Goal!.Target));
     }
 
