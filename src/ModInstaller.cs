@@ -18,7 +18,7 @@ public sealed class ModInstaller
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(10) };
 
     public ModInstaller() =>
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("MidgardPlusLauncher/" + (typeof(ModInstaller).Assembly.GetName().Version?.ToString(3) ?? "1"));
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd("MidgardPlusLauncher/" + AppRegistration.Version);
 
     /// <summary>A Thunderstore address, sent to the override when one is set.</summary>
     static string Resolve(string url)

@@ -29,7 +29,11 @@ public partial class MainWindow
             page.Children.Add(Row(Btn(Lang.S("Apply ") + Lang.S(preset.Name), () =>
             {
                 if (!Confirm(Lang.S("Apply {0}? It changes your settings here; nothing is written until you press Save.", Lang.S(preset.Name)))) return;
-                if (preset.ResetsEverything) _model.ResetAllToVanilla();
+                if (preset.ResetsEverything)
+                {
+                    _model.ResetAllToVanilla();
+                    Status(Lang.S("Every setting is at its default.") + Lang.S(NotSavedYet));
+                }
                 else Status(Lang.S("{0} changed {1}.", Lang.S(preset.Name), Lang.Count(preset.ApplyTo(entries), "{0} setting", "{0} settings")) + Lang.S(NotSavedYet));
                 ShowPage(_page);
             })));
