@@ -82,7 +82,7 @@ public static class KnownConflicts
             http.DefaultRequestHeaders.UserAgent.ParseAdd(
                 "MidgardPlusLauncher/" + AppRegistration.Version);
 
-            var url = FeedUrl + "?t=" + System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var url = Support.OnSite(FeedUrl) + "?t=" + System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var text = await http.GetStringAsync(url, ct);
             var feed = JsonSerializer.Deserialize<ConflictFeed>(text);
             if (feed is null) return;

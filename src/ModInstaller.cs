@@ -21,7 +21,7 @@ public sealed class ModInstaller
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("MidgardPlusLauncher/" + AppRegistration.Version);
 
     /// <summary>A Thunderstore address, sent to the override when one is set.</summary>
-    static string Resolve(string url)
+    internal static string Resolve(string url)
     {
         var overridden = Environment.GetEnvironmentVariable(ThunderstoreOverrideVariable);
         return !string.IsNullOrEmpty(overridden) && url.StartsWith(ThunderstoreUrl + "/", StringComparison.OrdinalIgnoreCase)

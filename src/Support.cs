@@ -48,6 +48,17 @@ public static class Support
     public const string SiteUrl = "https://midgardplus.example";
     public const string SupportersUrl = SiteUrl + "/supporters.json";
 
+    /// <summary>An environment variable that points the site's reads at another server, for testing,
+    /// the way <see cref="SelfUpdate.FeedOverrideVariable"/> points the launcher feed elsewhere.</summary>
+    public const string SiteOverrideVariable = "MIDGARDPLUS_SITE";
+
+    /// <summary>An address on the site, on the override's server when there is one.</summary>
+    public static string OnSite(string url)
+    {
+        string? overridden = Environment.GetEnvironmentVariable(SiteOverrideVariable);
+        return string.IsNullOrEmpty(overridden) ? url : overridden.TrimEnd('/') + url[SiteUrl.Length..];
+    }
+
     public const string ThunderstoreUrl = "https://thunderstore.io/c/valheim/p/SoldeTo/MidgardPlus/";
 
     /// <summary>The live download and like counts.</summary>
@@ -89,7 +100,7 @@ public static class Support
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("MidgardPlusLauncher/" + AppRegistration.Version);
-            string url = SupportersUrl + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            string url = OnSite(SupportersUrl) + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             string json = await http.GetStringAsync(url, ct);
             var feed = JsonSerializer.Deserialize<SupportersFeed>(json);
             if (feed != null)
@@ -109,7 +120,7 @@ public static class Support
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("MidgardPlusLauncher/" + AppRegistration.Version);
-            string json = await http.GetStringAsync(StatsUrl + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ct);
+            string json = await http.GetStringAsync(OnSite(StatsUrl) + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ct);
             return JsonSerializer.Deserialize<SiteStats>(json);
         }
         catch { return null; }

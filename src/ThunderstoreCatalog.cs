@@ -56,7 +56,7 @@ public sealed class ThunderstoreCatalog
 
             try
             {
-                var json = await http.GetStringAsync("https://thunderstore.io/api/experimental/package/" + tail, ct);
+                var json = await http.GetStringAsync(ModInstaller.Resolve("https://thunderstore.io/api/experimental/package/" + tail), ct);
                 best = ParseExperimental(json, known) ?? known;
             }
             catch { /* fall through to the Hexium check below */ }
@@ -246,7 +246,7 @@ public sealed class ThunderstoreCatalog
         }
         catch (Exception) when (!ct.IsCancellationRequested) { /* the index is best-effort */ }
 
-        chosen ??= await DownloadFullListAsync(http, ListUrl, ct);
+        chosen ??= await DownloadFullListAsync(http, ModInstaller.Resolve(ListUrl), ct);
 
         // The mirror second, only where its copy is newer.
         try
@@ -300,7 +300,7 @@ public sealed class ThunderstoreCatalog
     /// </summary>
     private static async Task<List<ThunderstorePackage>> DownloadIndexAsync(HttpClient http, CancellationToken ct)
     {
-        var entries = ParseIndex(Gunzip(await http.GetByteArrayAsync(IndexUrl, ct)));
+        var entries = ParseIndex(Gunzip(await http.GetByteArrayAsync(ModInstaller.Resolve(IndexUrl), ct)));
         var packages = new List<ThunderstorePackage>();
 
         foreach (var url in entries)

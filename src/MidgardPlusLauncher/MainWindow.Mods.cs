@@ -32,7 +32,7 @@ public partial class MainWindow
             var actions = Row();
             if (p.InstalledByLauncher) actions.Children.Add(Btn(Lang.S("Remove"), () => RemoveMod(p)));
             if (p.FullName is not null && _catalog?.Find(p.FullName) is { } latest && OtherModInstaller.IsUpdate(p, latest))
-                actions.Children.Add(Btn(Lang.S("Update to {0}", latest.Version), () => _ = InstallModsAsync(() => OtherModInstaller.InstallAsync(_gamePath, [latest], Progress()), [latest.FullName])));
+                actions.Children.Add(Btn(Lang.S("Update to {0}", latest.Version), () => _ = latest.IsModpack ? UpdatePackAsync(latest, scan) : InstallModsAsync(() => OtherModInstaller.InstallAsync(_gamePath, [latest], Progress()), [latest.FullName])));
             yours.Children.Add(actions);
         }
 
@@ -61,6 +61,14 @@ public partial class MainWindow
             ? InstallModsAsync(() => OtherModInstaller.InstallPackAsync(_gamePath, p, Compatibility.PackInstallList(report.Dependencies), Compatibility.PackModNames(report.Dependencies), Progress()),
                 Compatibility.PackModNames(report.Dependencies).Append(p.FullName))
             : InstallModsAsync(() => OtherModInstaller.InstallAsync(_gamePath, report.InstallOrder, Progress()), report.InstallOrder.Select(x => x.FullName)), gold: true)));
+    }
+
+    // A modpack's update goes the way its install goes, so the mods its new version adds come in too.
+    private Task UpdatePackAsync(ThunderstorePackage pack, PluginScan scan)
+    {
+        var deps = Compatibility.Check(pack, _catalog!, scan, DateTimeOffset.Now).Dependencies;
+        return InstallModsAsync(() => OtherModInstaller.InstallPackAsync(_gamePath, pack, Compatibility.PackInstallList(deps), Compatibility.PackModNames(deps), Progress()),
+            Compatibility.PackModNames(deps).Append(pack.FullName));
     }
 
     private Progress<InstallStep> Progress() => new(s => { BusyTitle.Text = s.Label; BusyDetail.Text = s.Detail; });

@@ -3,6 +3,8 @@
 //   GET /package/download/{Namespace}/{Name}/{Version}/   -> {Namespace}-{Name}-{Version}.zip
 //   GET /api/experimental/package/{Namespace}/{Name}/     -> the package's JSON, computed from the
 //                                                            zips present, newest version first
+//   GET /c/valheim/api/v1/package/                        -> the v1 list of every package of the
+//                                                            folder, grouped by Namespace-Name
 //   any other path                                       -> the file of that name in the folder
 // Usage: dotnet run --project stubs/Sites -- FOLDER PORT
 using System.IO.Compression;
@@ -45,6 +47,39 @@ app.MapGet("/api/experimental/package/{ns}/{name}/", (HttpRequest request, strin
         },
     });
 });
+
+// Download links in Thunderstore's own form: the launcher sends them here through its override.
+app.MapGet("/c/valheim/api/v1/package/", () => Results.Json(new JsonArray(Directory.GetFiles(folder, "*.zip")
+    .Select(zip => (Zip: zip, Parts: Path.GetFileNameWithoutExtension(zip).Split('-')))
+    .Where(r => r.Parts.Length == 3 && Version.TryParse(r.Parts[2], out _))
+    .GroupBy(r => r.Parts[0] + "-" + r.Parts[1])
+    .Select(g =>
+    {
+        var releases = g.OrderByDescending(r => Version.Parse(r.Parts[2])).ToList();
+        var (ns, name) = (releases[0].Parts[0], releases[0].Parts[1]);
+        return (JsonNode)new JsonObject
+        {
+            ["name"] = name,
+            ["owner"] = ns,
+            ["package_url"] = $"https://thunderstore.io/c/valheim/p/{ns}/{name}/",
+            ["date_updated"] = File.GetLastWriteTimeUtc(releases[0].Zip).ToString("O"),
+            ["is_deprecated"] = false,
+            ["categories"] = Manifest(releases[0].Zip)?["categories"]?.DeepClone() ?? new JsonArray(),
+            ["versions"] = new JsonArray(releases.Select(r =>
+            {
+                var manifest = Manifest(r.Zip);
+                return (JsonNode)new JsonObject
+                {
+                    ["version_number"] = r.Parts[2],
+                    ["description"] = manifest?["description"]?.GetValue<string>() ?? "",
+                    ["download_url"] = $"https://thunderstore.io/package/download/{ns}/{name}/{r.Parts[2]}/",
+                    ["downloads"] = 0,
+                    ["date_created"] = File.GetLastWriteTimeUtc(r.Zip).ToString("O"),
+                    ["dependencies"] = manifest?["dependencies"]?.DeepClone() ?? new JsonArray(),
+                };
+            }).ToArray()),
+        };
+    }).ToArray())));
 
 app.MapGet("/{**path}", (string path) => Served(path));
 

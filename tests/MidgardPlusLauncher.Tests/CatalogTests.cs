@@ -47,11 +47,15 @@ public class CatalogTests
     }
 
     [Fact]
-    public async Task LoadAsync_answers_from_a_fresh_cache_without_the_network()
+    public async Task LoadAsync_falls_back_to_the_offline_copy_and_answers_from_a_fresh_cache_without_the_network()
     {
         var saved = new ThunderstoreCatalog(new[] { P("Me", "Cached", "1.0.0") }, DateTimeOffset.UtcNow);
         ThunderstoreCatalog.TryWriteCache(saved, ThunderstoreCatalog.CacheFile);
         Assert.Equal("Me-Cached", ThunderstoreCatalog.TryReadCache(ThunderstoreCatalog.CacheFile)!.Packages[0].FullName);
+        var site = Environment.GetEnvironmentVariable(ModInstaller.ThunderstoreOverrideVariable);
+        Environment.SetEnvironmentVariable(ModInstaller.ThunderstoreOverrideVariable, "http://127.0.0.1:1");
+        try { Assert.True((await ThunderstoreCatalog.LoadAsync(refresh: true)).IsOfflineCopy); }
+        finally { Environment.SetEnvironmentVariable(ModInstaller.ThunderstoreOverrideVariable, site); }
 
         var loaded = await ThunderstoreCatalog.LoadAsync();
 

@@ -103,6 +103,63 @@ public class InstallTests
         Assert.Equal(new[] { "Some-Lib" }, OtherModInstaller.UninstallPack(game, OtherModInstaller.PluginFolderFor(game, "Some-Pack")!));
     }
 
+    static string GameWithBepInEx()
+    {
+        var game = Game();
+        TestData.Write(game, "winhttp.dll");
+        Directory.CreateDirectory(Path.Combine(game, "BepInEx", "core"));
+        return game;
+    }
+
+    [Fact]
+    public async Task The_catalogue_lists_the_stand_ins_packages_and_a_search_installs_one_with_its_dependency()
+    {
+        TestData.Unpublish();
+        TestData.Publish("Some-Dep", "1.0.0", ("plugins/Dep.dll", "dep"));
+        TestData.Publish("Some-Browser", "1.0.0", ["Some-Dep-1.0.0"], "", ("plugins/Browser.dll", "old"));
+        TestData.Publish("Some-Browser", "1.1.0", ["Some-Dep-1.0.0"], "", ("plugins/Browser.dll", "browser"));
+        var game = GameWithBepInEx();
+
+        var catalog = await ThunderstoreCatalog.LoadAsync(refresh: true);
+        Assert.False(catalog.IsOfflineCopy);
+        var found = catalog.Search("browser").First();
+        Assert.Equal(("Some-Browser", "1.1.0"), (found.FullName, found.Version));
+        var report = Compatibility.Check(found, catalog, PluginScan.Scan(game), DateTimeOffset.Now);
+        Assert.Equal(DependencyState.WillInstall, Assert.Single(report.Dependencies).State);
+        await OtherModInstaller.InstallAsync(game, report.InstallOrder, new TestData.Steps());
+
+        Assert.Equal("browser", File.ReadAllText(Path.Combine(OtherModInstaller.PluginFolderFor(game, "Some-Browser")!, "Browser.dll")));
+        Assert.Equal("dep", File.ReadAllText(Path.Combine(OtherModInstaller.PluginFolderFor(game, "Some-Dep")!, "Dep.dll")));
+    }
+
+    [Fact]
+    public async Task Updating_a_modpack_brings_the_mod_its_new_version_adds_and_lists_it_on_the_marker()
+    {
+        TestData.Unpublish();
+        TestData.Publish("Some-Lib", "2.0.0", ("plugins/Lib.dll", "lib"));
+        TestData.Publish("Some-Pack", "1.0.0", ["Some-Lib-2.0.0"], "Modpacks", ("README.md", "pack"));
+        var game = GameWithBepInEx();
+        async Task InstallPack()
+        {
+            var catalog = await ThunderstoreCatalog.LoadAsync(refresh: true);
+            var pack = catalog.Find("Some-Pack")!;
+            var plugin = PluginScan.Scan(game).Plugins.FirstOrDefault(p => p.FullName == "Some-Pack");
+            Assert.True(plugin is null || OtherModInstaller.IsUpdate(plugin, pack));
+            var deps = Compatibility.Check(pack, catalog, PluginScan.Scan(game), DateTimeOffset.Now).Dependencies;
+            await OtherModInstaller.InstallPackAsync(game, pack, Compatibility.PackInstallList(deps), Compatibility.PackModNames(deps), new TestData.Steps());
+        }
+        await InstallPack();
+
+        TestData.Publish("Some-Extra", "1.0.0", ("plugins/Extra.dll", "extra"));
+        TestData.Publish("Some-Pack", "1.1.0", ["Some-Lib-2.0.0", "Some-Extra-1.0.0"], "Modpacks", ("README.md", "pack"));
+        await InstallPack();
+
+        var marker = OtherModInstaller.ReadMarker(OtherModInstaller.PluginFolderFor(game, "Some-Pack")!)!;
+        Assert.Equal("1.1.0", marker.Version);
+        Assert.Equal(new[] { "Some-Lib", "Some-Extra" }, marker.PackMods);
+        Assert.Equal("Some-Pack", OtherModInstaller.ReadMarker(OtherModInstaller.PluginFolderFor(game, "Some-Extra")!)!.Pack);
+    }
+
     [Fact]
     public async Task The_launcher_updates_itself_from_its_feed_and_refuses_a_file_that_does_not_match_the_checksum()
     {

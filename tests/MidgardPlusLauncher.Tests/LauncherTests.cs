@@ -147,6 +147,24 @@ public class LauncherTests
         TestData.Write(LauncherCopies.DataDir, "supporters.json", """{"goal":{"current":3,"target":10,"text":"Server"},"supporters":[{"name":"Ada"}]}""");
         var feed = (await Support.FetchSupportersAsync())!;
         Assert.Equal(("Ada", 10.0), (feed.Supporters.Single().Name, feed.Goal!.Target));
+
+        TestData.Unpublish();
+        TestData.Write(TestData.Sites, "supporters.json", """{"goal":{"current":3,"target":10,"text":"Server"},"supporters":[{"name":"Astrid"}]}""");
+        TestData.Write(TestData.Sites, "stats.php", """{"modDownloads":1200,"likes":7}""");
+        await OnTheStandIn(async () =>
+        {
+            Assert.Equal("Astrid", (await Support.FetchSupportersAsync())!.Supporters.Single().Name);
+            var stats = (await Support.FetchStatsAsync())!;
+            Assert.Equal((1200L, 7L), (stats.ModDownloads, stats.Likes));
+        });
+    }
+
+    // With the site's reads pointed at the stand-in (stubs/Sites).
+    static async Task OnTheStandIn(Func<Task> reads)
+    {
+        Environment.SetEnvironmentVariable(Support.SiteOverrideVariable, Environment.GetEnvironmentVariable(ModInstaller.ThunderstoreOverrideVariable));
+        try { await reads(); }
+        finally { Environment.SetEnvironmentVariable(Support.SiteOverrideVariable, null); }
     }
 
     [Fact]
@@ -156,6 +174,16 @@ public class LauncherTests
         await KnownConflicts.RefreshAsync();
         Assert.Contains(KnownConflicts.Rules, r => r.A == "Cached-One" && r.B == "Cached-Two");
         Assert.Equal(KnownConflicts.BuiltIn.Count + 1, KnownConflicts.Rules.Count);
+
+        TestData.Unpublish();
+        TestData.Write(TestData.Sites, "conflicts.json", """{"rules":[{"a":"Some-One","b":"Some-Two","why":"Both move the map.","fix":"Keep one."}]}""");
+        await OnTheStandIn(() => KnownConflicts.RefreshAsync());
+        var game = TestData.Folder("game");
+        var zip = TestData.Zip(Path.Combine(TestData.Folder(), "m.zip"), ("plugins/A.dll", "a"));
+        OtherModInstaller.InstallFromZip(game, "Some-One", "1.0.0", zip);
+        OtherModInstaller.InstallFromZip(game, "Some-Two", "1.0.0", zip);
+        var hit = Assert.Single(KnownConflicts.Find(PluginScan.Scan(game)));
+        Assert.Equal(("Some-One", "Some-Two", "Both move the map."), (hit.First.FullName, hit.Second.FullName, hit.Rule.Why));
     }
 
     [Fact]

@@ -65,11 +65,16 @@ static class TestData
             : throw new InvalidOperationException("The stand-in for the launcher's web servers is not running: run the tests with tests/run.sh.");
 
     // A package zip the stand-in serves, with its manifest.json, and nothing else of that package.
-    public static void Publish(string fullName, string version, params (string Name, string Text)[] entries)
+    public static void Publish(string fullName, string version, params (string Name, string Text)[] entries) => Publish(fullName, version, [], "", entries);
+
+    // The same, its manifest naming its dependencies and a category ("Modpacks" makes it a modpack).
+    public static void Publish(string fullName, string version, string[] dependencies, string category, params (string Name, string Text)[] entries)
     {
         var name = fullName[(fullName.LastIndexOf('-') + 1)..];
+        var deps = string.Join(",", dependencies.Select(d => $"\"{d}\""));
+        var categories = category.Length > 0 ? $"\"{category}\"" : "";
         Zip(Path.Combine(Sites, $"{fullName}-{version}.zip"),
-            entries.Append(("manifest.json", $$"""{"name":"{{name}}","version_number":"{{version}}","description":"{{name}} for tests","dependencies":[]}""")).ToArray());
+            entries.Append(("manifest.json", $$"""{"name":"{{name}}","version_number":"{{version}}","description":"{{name}} for tests","dependencies":[{{deps}}],"categories":[{{categories}}]}""")).ToArray());
     }
 
     // Empties the stand-in's folder.
