@@ -18,7 +18,7 @@ namespace MidgardPlusLauncher.Core;
 /// The language is saved in the state file under "language". On first run it
 /// takes the system language, and the in-launcher Language picker rewrites it.
 /// </summary>
-public static class Lang
+public static partial class Lang
 {
     public const string English = "en";
     public const string Russian = "ru";
@@ -351,7 +351,7 @@ public static class Lang
     /// sentence for more than one: the "one", "few" and "many" forms in that
     /// order. <see cref="Count"/> picks the form.
     /// </summary>
-    public static readonly IReadOnlyDictionary<string, string[]> RuPlural = CheckPlural();
+    public static readonly IReadOnlyDictionary<string, string[]> RuPlural = Joined(CheckPlural(), WindowPlural());
 
     private static Dictionary<string, string[]> CheckPlural()
     {
@@ -380,7 +380,7 @@ public static class Lang
     /// Russian translations of the English sentences of the settings check,
     /// looked up by S().
     /// </summary>
-    public static readonly IReadOnlyDictionary<string, string> RuText = CheckText();
+    public static readonly IReadOnlyDictionary<string, string> RuText = Joined(CheckText(), WindowText());
 
     private static Dictionary<string, string> CheckText()
     {

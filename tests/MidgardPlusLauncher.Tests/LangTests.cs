@@ -62,6 +62,22 @@ public class LangTests
     }
 
     [Fact]
+    public void The_windows_sentences_come_out_in_russian_and_an_unknown_one_in_english()
+    {
+        var card = new TourRun(TourSteps.Plan(TourSteps.All, null, AppRegistration.Version), AppRegistration.Version, Path.Combine(TestData.Folder(), "state.json"));
+        var relaxed = Preset.All().Single(p => p.Name == "Relaxed");
+        InRussian(() =>
+        {
+            Assert.Equal(("Главная", "Сохранить"), (Lang.S("Home"), Lang.S("Save")));
+            Assert.Equal("Удалён Some-Mod.", Lang.S("Removed {0}.", "Some-Mod"));
+            Assert.Equal(new[] { "1 настройка", "2 настройки", "5 настроек" }, new[] { 1, 2, 5 }.Select(n => Lang.Count(n, "{0} setting", "{0} settings")));
+            Assert.Equal(("Вводный тур", "Добро пожаловать в лаунчер"), (TourCard.From(card).Label, TourCard.From(card).Title));
+            Assert.Equal("Расслабленно", Lang.S(relaxed.Name));
+            Assert.Equal("No entry for 3 here.", Lang.S("No entry for {0} here.", 3));
+        });
+    }
+
+    [Fact]
     public void Summary_names_the_shortcut_places_in_the_language_in_effect()
     {
         Assert.Equal("Cleaned up 1 old launcher copy and fixed your Start menu and desktop shortcuts.",
