@@ -249,6 +249,11 @@ public static partial class Lang
         t["Nothing needed fixing."] = "Исправлять было нечего.";
         t["Check for a launcher update"] = "Проверить обновление лаунчера";
         t["Stay on MidgardPlus {0}"] = "Остаться на MidgardPlus {0}";
+        t["Install and Update keep MidgardPlus {0}."] = "«Установить» и «Обновить» оставляют MidgardPlus {0}.";
+        t["Follow the newest MidgardPlus again"] = "Снова брать новейший MidgardPlus";
+        t["Install and Update now bring the newest MidgardPlus."] = "Теперь «Установить» и «Обновить» ставят новейший MidgardPlus.";
+        t["The launcher feed has no release this launcher can use."] = "В ленте лаунчера нет релиза, который этот лаунчер может использовать.";
+        t["The launcher's folder can't take the update, so its download page is open."] = "В папку лаунчера нельзя записать обновление, поэтому открыта страница загрузки.";
         t["Install and Update now keep MidgardPlus {0}."] = "Теперь «Установить» и «Обновить» оставляют MidgardPlus {0}.";
         t["Language"] = "Язык";
         t["Support"] = "Поддержка";

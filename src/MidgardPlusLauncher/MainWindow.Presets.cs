@@ -20,6 +20,8 @@ public partial class MainWindow
     private void BuildPresets(StackPanel page)
     {
         var entries = _model!.Entries;
+        SearchBox.Visibility = Visibility.Visible;
+        if (SearchBox.Text.Trim().Length > 0) { BuildSection(page, ""); return; }
         page.Children.Add(Heading(Lang.S("Quick setups")));
         foreach (var preset in Preset.All())
         {

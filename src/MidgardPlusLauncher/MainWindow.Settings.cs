@@ -52,7 +52,7 @@ public partial class MainWindow
             simple = SettingsView.LoadSimple();
             page.Children.Add(Check(Lang.S("Basic settings only"), simple, on => { SettingsView.SaveSimple(on); ShowPage(_page); }));
         }
-        if (model.NotInFileYet > 0)
+        if (model.NotInFileYet > 0 && model.CfgExists)
             page.Children.Add(Row(Btn(Lang.S("Add the new settings"), () => { Status(Lang.S("Added {0} to the settings file.", Lang.Count(model.WriteMissing(), "{0} setting", "{0} settings"))); ShowPage(_page); })));
 
         var shown = SettingScopes.Filter(SettingScopes.SimpleView(entries, simple), scope);
@@ -158,9 +158,9 @@ public partial class MainWindow
                     on => e.Value = SettingPickers.SetToken(e.Value, o, on, picker.Options))).ToArray()));
                 break;
             case PickerKind.NameMultipliers:
-                var items = SettingPickers.ParseMultipliers(e.Value).Where(i => i.Valid).ToList();
+                var items = SettingPickers.ParseMultipliers(e.Value).ToList();
                 void Write() => e.Value = SettingPickers.SerializeMultipliers(items);
-                foreach (var item in items)
+                foreach (var item in items.Where(i => i.Valid))
                 {
                     var name = new ComboBox { ItemsSource = picker.Options, IsEditable = true, Text = item.Name, Width = 180 };
                     name.LostFocus += (_, _) => { item.Name = name.Text.Trim(); Write(); };

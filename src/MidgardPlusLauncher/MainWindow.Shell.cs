@@ -62,10 +62,16 @@ public partial class MainWindow
         await HousekeepingAsync();
         await RefreshProcessesAsync();
         await KnownConflicts.RefreshAsync();
+        await RefreshLatestAsync();
+        if (_page == TourPages.Home) BuildSettings();
+    }
+
+    // The MidgardPlus version Install and Update bring (the held one, else the newest), for the primary button.
+    private async Task RefreshLatestAsync()
+    {
         try { _latest = (await new ModInstaller().LatestModAsync()).Version; }
         catch (Exception ex) { SelfUpdate.Log("latest MidgardPlus: " + ex.Message); }
         BuildPrimary();
-        if (_page == TourPages.Home) BuildSettings();
     }
 
     private void Status(string text) => StatusText.Text = text;
@@ -283,8 +289,8 @@ public partial class MainWindow
         "nav" => NavPanel.Children.OfType<Button>().FirstOrDefault(b => Equals(b.Tag, reference)),
         "card" => Descendants(PagePanel).FirstOrDefault(f => f.Tag is string tag && tag.StartsWith("card:", StringComparison.Ordinal)
                       && (reference == "*" || tag[5..] == reference)),
-        "panel" => Descendants(PagePanel).OfType<Button>().FirstOrDefault(b => b.Content is string text && text.StartsWith(reference, StringComparison.Ordinal)),
-        "heading" => PageHeading,
+        "panel" => Descendants(PagePanel).OfType<Button>().FirstOrDefault(b => b.Content is string text && text.StartsWith(Lang.S(reference), StringComparison.Ordinal)),
+        "heading" => _run?.Current.Page == _page ? PageHeading : null,
         _ => null,
     };
 

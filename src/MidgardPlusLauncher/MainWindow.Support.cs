@@ -44,11 +44,21 @@ public partial class MainWindow
                 return LauncherCopies.Summary(removed.Count, fixedPlaces) is { Length: > 0 } summary ? summary : Lang.S("Nothing needed fixing.");
             }))));
         page.Children.Add(Row(Btn(Lang.S("Check for a launcher update"), () => _ = UpdateLauncherAsync())));
-        if (ValheimLocator.InstalledModVersion(_gamePath) is { } installed && installed != ValheimLocator.UnknownVersion)
+        if (AppRegistration.HeldModVersion is { Length: > 0 } held)
+            page.Children.Add(Row(Line(Lang.S("Install and Update keep MidgardPlus {0}.", held), "Muted"), Btn(Lang.S("Follow the newest MidgardPlus again"), () =>
+            {
+                AppRegistration.HoldModVersion("");
+                Status(Lang.S("Install and Update now bring the newest MidgardPlus."));
+                _ = RefreshLatestAsync();
+                ShowPage(_page);
+            })));
+        else if (ValheimLocator.InstalledModVersion(_gamePath) is { } installed && installed != ValheimLocator.UnknownVersion)
             page.Children.Add(Row(Btn(Lang.S("Stay on MidgardPlus {0}", installed), () =>
             {
                 AppRegistration.HoldModVersion(installed);
                 Status(Lang.S("Install and Update now keep MidgardPlus {0}.", installed));
+                _ = RefreshLatestAsync();
+                ShowPage(_page);
             })));
 
         page.Children.Add(Heading(Lang.S("Language")));
@@ -129,10 +139,23 @@ public partial class MainWindow
         try
         {
             var release = await SelfUpdate.CheckAsync();
-            if (release is null || !VersionOrder.IsNewer(release.Version, AppRegistration.Version))
+            if (release is null)
+            {
+                Busy(false, "", "");
+                Status(Lang.S("The launcher feed has no release this launcher can use."));
+                return;
+            }
+            if (!VersionOrder.IsNewer(release.Version, AppRegistration.Version))
             {
                 Busy(false, "", "");
                 Status(Lang.S("This launcher ({0}) is the newest.", AppRegistration.Version));
+                return;
+            }
+            if (!SelfUpdate.CanWriteBeside(AppRegistration.CurrentExe))
+            {
+                Busy(false, "", "");
+                Status(Lang.S("The launcher's folder can't take the update, so its download page is open."));
+                Open(SelfUpdate.DownloadPage);
                 return;
             }
             BusyDetail.Text = release.Version;
