@@ -85,9 +85,7 @@ public class InstallTests
         TestData.Unpublish();
         TestData.Publish("Some-Lib", "2.0.0", ("plugins/Lib.dll", "lib"));
         TestData.Publish("Some-Pack", "1.0.0", ("config/lib.cfg", "from the pack"), ("README.md", "pack"));
-        var game = Game();
-        TestData.Write(game, "winhttp.dll");
-        Directory.CreateDirectory(Path.Combine(game, "BepInEx", "core"));
+        var game = GameWithBepInEx();
         var lib = TestData.Package("Some-Lib", "2.0.0");
         var pack = TestData.Package("Some-Pack", "1.0.0", "Some-Lib-2.0.0");
 
