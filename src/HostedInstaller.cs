@@ -418,6 +418,28 @@ public static class HostedInstaller
         catch { return System.Array.Empty<string>(); }
     }
 
+    /// <summary>The host keys and certificates the servers showed the first time, by protocol, host and port.</summary>
+    public static string KnownHostsPath => Path.Combine(SideStore.DataDir, "known-hosts.json");
+
+    // The first connection to a host remembers the key it shows, and later ones must show the same;
+    // a certificate the system trusts is taken as it is and remembered in place of the old one.
+    private static bool Trusted(HostedTarget target, string fingerprint, bool systemTrusted = false)
+    {
+        string id = target.Protocol + " " + target.Host.Trim().ToLowerInvariant() + ":" + target.Port;
+        var known = File.Exists(KnownHostsPath)
+            ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(KnownHostsPath)) ?? new()
+            : new Dictionary<string, string>();
+        if (known.TryGetValue(id, out var seen) && !systemTrusted) return seen == fingerprint;
+        if (seen == fingerprint) return true;
+        known[id] = fingerprint;
+        Directory.CreateDirectory(SideStore.DataDir);
+        File.WriteAllText(KnownHostsPath, System.Text.Json.JsonSerializer.Serialize(known, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+        return true;
+    }
+
+    private static System.InvalidOperationException Changed(HostedTarget target) =>
+        new(Lang.S("{0} answered with another key or certificate than the first time the launcher connected to it, so nothing was sent. If your host says it changed, delete {1} and connect again.", target.Host.Trim(), KnownHostsPath));
+
     // ------------------------------------------------------------------
     // The two transports.
     // ------------------------------------------------------------------
@@ -430,7 +452,10 @@ public static class HostedInstaller
         {
             _client = new SftpClient(target.Host.Trim(), target.Port, target.User.Trim(), target.Password);
             _client.ConnectionInfo.Timeout = System.TimeSpan.FromSeconds(30);
-            _client.Connect();
+            bool refused = false;
+            _client.HostKeyReceived += (_, e) => { e.CanTrust = Trusted(target, e.FingerPrintSHA256); refused = !e.CanTrust; };
+            try { _client.Connect(); }
+            catch { _client.Dispose(); if (refused) throw Changed(target); throw; }
         }
 
         public bool FileExists(string path) => _client.Exists(path) && !_client.Get(path).IsDirectory;
@@ -467,14 +492,21 @@ public static class HostedInstaller
         {
             _client = new FtpClient(target.Host.Trim(), target.User.Trim(), target.Password, target.Port);
             _client.Config.ConnectTimeout = 30000;
+            bool refused = false;
             if (secure)
             {
                 // A host's certificate often does not match the address given for file access,
-                // so any certificate is accepted.
+                // so one the system does not trust is taken the first time and then only as long
+                // as it stays the same.
                 _client.Config.EncryptionMode = FtpEncryptionMode.Explicit;
-                _client.Config.ValidateAnyCertificate = true;
+                _client.ValidateCertificate += (_, e) =>
+                {
+                    e.Accept = Trusted(target, e.Certificate.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256), e.PolicyErrors == System.Net.Security.SslPolicyErrors.None);
+                    refused = !e.Accept;
+                };
             }
-            _client.Connect();
+            try { _client.Connect(); }
+            catch { _client.Dispose(); if (refused) throw Changed(target); throw; }
         }
 
         public bool FileExists(string path) => _client.FileExists(path);

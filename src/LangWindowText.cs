@@ -53,6 +53,7 @@ public static partial class Lang
         t["MidgardPlus.dll was not in the download."] = "MidgardPlus.dll не было в загрузке.";
         t["Enter the server address your host gives you for file access."] = "Введи адрес сервера, который хостинг даёт для доступа к файлам.";
         t["Could not connect to {0}:{1} over {2}. Check the address, port, username and password against your host's panel, and that the connection type matches what it lists. The server said: {3}"] = "Не удалось подключиться к {0}:{1} по {2}. Сверь адрес, порт, имя пользователя и пароль с панелью хостинга и проверь, что тип подключения совпадает с указанным там. Сервер ответил: {3}";
+        t["{0} answered with another key or certificate than the first time the launcher connected to it, so nothing was sent. If your host says it changed, delete {1} and connect again."] = "{0} ответил другим ключом или сертификатом, чем в первый раз, когда лаунчер к нему подключался, поэтому ничего не отправлено. Если хостинг говорит, что ключ сменился, удали {1} и подключись снова.";
         t["Uploading"] = "Загрузка";
         t["{0} of {1}"] = "{0} из {1}";
         t["The server refused {0}."] = "Сервер отказал: {0}.";

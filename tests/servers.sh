@@ -1,10 +1,11 @@
 #!/usr/bin/env bash
 # Sourced by tests/run.sh: real SFTP (openssh-server, internal-sftp) and FTP (vsftpd) servers on
 # 127.0.0.1 for the rented-server tests, each with a config and a port of its own, and a test
-# account with a password. Needs root. The caller stops them by the process ids in "pids".
+# account with a password. vsftpd also offers FTPS (explicit TLS) with a self-signed certificate. Needs root. The caller stops them by the process ids in "pids".
 need=()
 [ -x /usr/sbin/sshd ] || need+=(openssh-server)
 [ -x /usr/sbin/vsftpd ] || need+=(vsftpd)
+command -v openssl >/dev/null || need+=(openssl)
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
@@ -37,6 +38,7 @@ CONF
 
 export MIDGARDPLUS_TEST_FTP_PORT=$(free_port)
 passive=$(free_port)
+openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -keyout "$servers/ftps.pem" -out "$servers/ftps.pem" 2>/dev/null
 cat >"$servers/vsftpd.conf" <<CONF
 listen=YES
 listen_ipv6=NO
@@ -56,6 +58,12 @@ seccomp_sandbox=NO
 secure_chroot_dir=/var/run/vsftpd/empty
 pam_service_name=vsftpd
 vsftpd_log_file=$servers/vsftpd.log
+ssl_enable=YES
+rsa_cert_file=$servers/ftps.pem
+force_local_logins_ssl=NO
+force_local_data_ssl=NO
+require_ssl_reuse=NO
+ssl_ciphers=HIGH
 CONF
 /usr/sbin/vsftpd "$servers/vsftpd.conf" & pids+=($!)
 

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json;
 
 namespace MidgardPlusLauncher.Tests;
 
@@ -105,6 +106,25 @@ public class RentedServerTests
         Assert.Equal((dir, "1.5.0"), (read.Folder, read.ModVersion));
         Assert.Equal("Compass", Assert.Single(read.List!).Key);
         Assert.Equal(new[] { "2", "true" }, read.Config!.Select(e => e.Value));
+    }
+
+    [Fact]
+    public async Task A_server_showing_another_key_or_certificate_than_the_first_time_is_refused()
+    {
+        var dir = Server(HostedInstaller.LinuxServer);
+        foreach (var protocol in new[] { HostedInstaller.Sftp, HostedInstaller.Ftps })
+        {
+            Assert.Equal(dir, (await HostedInstaller.ProbeAsync(Target(protocol, dir))).Folder);
+            var known = File.ReadAllText(HostedInstaller.KnownHostsPath);
+            var id = $"{protocol} {Env("MIDGARDPLUS_TEST_HOST")}:{Env(protocol == HostedInstaller.Sftp ? "MIDGARDPLUS_TEST_SFTP_PORT" : "MIDGARDPLUS_TEST_FTP_PORT")}";
+            File.WriteAllText(HostedInstaller.KnownHostsPath, JsonSerializer.Serialize(new Dictionary<string, string> { [id] = "another" }));
+            try
+            {
+                var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => HostedInstaller.ProbeAsync(Target(protocol, dir)));
+                Assert.StartsWith($"{Env("MIDGARDPLUS_TEST_HOST")} answered with another key or certificate than the first time", failure.Message);
+            }
+            finally { File.WriteAllText(HostedInstaller.KnownHostsPath, known); }
+        }
     }
 
     [Fact]
