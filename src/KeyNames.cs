@@ -69,6 +69,8 @@ public static class KeyNames
     public static string? Normalize(string typed)
     {
         if (string.IsNullOrWhiteSpace(typed)) return "";
+        // A separator typed on its own is the key itself.
+        if (typed.Trim() is { Length: 1 } lone && Separators.Contains(lone[0])) return One(lone);
 
         var found = new System.Collections.Generic.List<string>();
         foreach (var part in typed.Split(Separators, StringSplitOptions.RemoveEmptyEntries))

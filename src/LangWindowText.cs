@@ -157,6 +157,7 @@ public static partial class Lang
         t["{0} is not an ID the admin list takes. Paste a Steam profile link, a Steam ID (17 digits), or an Xbox_ or PlayFab_ ID."] = "{0} — не тот ID, который принимает список админов. Вставь ссылку на профиль Steam, Steam ID (17 цифр) или ID вида Xbox_ или PlayFab_.";
         t["Settings lock"] = "Блокировка настроек";
         t["Lock these settings"] = "Заблокировать эти настройки";
+        t["The settings lock could not be saved: {0}"] = "Не удалось сохранить блокировку настроек: {0}";
         t["Everything is as it was locked on {0:g}."] = "Всё так же, как при блокировке {0:g}.";
         t["Changed since the lock on {0:g}:"] = "Изменено после блокировки {0:g}:";
         t["Put the locked values back"] = "Вернуть заблокированные значения";

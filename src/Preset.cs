@@ -67,14 +67,16 @@ public sealed class Preset
             return list.Count > 0 && SettingsCheck.EverythingOnChanges(list, OnlySection.Length > 0 ? OnlySection : null).Count == 0;
 
         if (Values.Count == 0) return false;
+        bool found = false;
         foreach (var kv in Values)
         {
             var entry = list.FirstOrDefault(e => string.Equals(e.Key, kv.Key, StringComparison.OrdinalIgnoreCase));
             if (entry is null) continue;
+            found = true;
             // Compare the loaded value to the preset exactly, after trimming the ends.
             if (!string.Equals(entry.Value.Trim(), kv.Value.Trim(), StringComparison.OrdinalIgnoreCase)) return false;
         }
-        return true;
+        return found;
     }
 
     /// <summary>True when every setting is back at the value this preset names for it, or at

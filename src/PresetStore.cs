@@ -13,6 +13,9 @@ public static class PresetStore
 
     public static string LastSaveError { get; private set; } = "";
 
+    // Why the store could not be read the last time it was loaded, so a save never writes over it.
+    static string? _unreadable;
+
     public static string DefaultStore => Path.Combine(SideStore.DataDir, "settings-presets.json");
 
     public static string FolderId(string folder)
@@ -229,6 +232,7 @@ public static class PresetStore
 
     static Dictionary<string, PresetFolder> LoadAll(string store)
     {
+        _unreadable = null;
         try
         {
             if (File.Exists(store))
@@ -240,6 +244,8 @@ public static class PresetStore
                     {
                         f.Presets ??= new List<SavedPreset>();
                         f.Undo ??= new List<PresetUndo>();
+                        f.Presets.RemoveAll(p => p is null);
+                        f.Undo.RemoveAll(u => u is null);
                         foreach (var p in f.Presets)
                         {
                             p.Values = new Dictionary<string, string>(p.Values ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
@@ -251,12 +257,13 @@ public static class PresetStore
                 }
             }
         }
-        catch { }
+        catch (Exception e) { _unreadable = e.Message; }
         return new Dictionary<string, PresetFolder>(StringComparer.OrdinalIgnoreCase);
     }
 
     static bool SaveAll(Dictionary<string, PresetFolder> all, string store)
     {
+        if (_unreadable is not null) { LastSaveError = _unreadable; return false; }
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(store)!);

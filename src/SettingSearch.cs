@@ -113,7 +113,7 @@ public static class SettingSearch
     {
         if (word.Length > 5 && word.EndsWith("ing", StringComparison.Ordinal)) return word[..^3];
         if (word.Length > 4 && word.EndsWith("ies", StringComparison.Ordinal)) return word[..^3] + "y";
-        if (word.Length > 4 && word.EndsWith("es", StringComparison.Ordinal) && !word.EndsWith("ses", StringComparison.Ordinal))
+        if (word.Length > 4 && word.EndsWith("es", StringComparison.Ordinal) && !word.EndsWith("ses", StringComparison.Ordinal) && word[^3] is 'x' or 'z' or 'h')
             return word[..^2];
         if (word.Length > 3 && word.EndsWith("s", StringComparison.Ordinal) && !word.EndsWith("ss", StringComparison.Ordinal))
             return word[..^1];

@@ -31,7 +31,7 @@ public static class SettingsLocks
     {
         var l = new SettingsLock { LockedAt = at, ModVersion = modVersion };
         foreach (var e in entries.Where(HostedSettings.Sendable))
-            l.Values[e.Key.Trim()] = e.Value.Trim();
+            l.Values.TryAdd(e.Key.Trim(), e.Value.Trim());
         return l;
     }
 
@@ -99,7 +99,7 @@ public static class SettingsLocks
 
     public static void Save(string id, SettingsLock locked, string? store = null)
     {
-        var all = LoadAll(store ?? DefaultStore);
+        var all = LoadAll(store ?? DefaultStore, writing: true);
         all[id] = locked;
         SaveAll(all, store ?? DefaultStore);
     }
@@ -107,13 +107,13 @@ public static class SettingsLocks
     /// Remove one stored lock. False when there was none.
     public static bool Forget(string id, string? store = null)
     {
-        var all = LoadAll(store ?? DefaultStore);
+        var all = LoadAll(store ?? DefaultStore, writing: true);
         if (!all.Remove(id)) return false;
         SaveAll(all, store ?? DefaultStore);
         return true;
     }
 
-    private static Dictionary<string, SettingsLock> LoadAll(string store)
+    private static Dictionary<string, SettingsLock> LoadAll(string store, bool writing = false)
     {
         try
         {
@@ -122,13 +122,13 @@ public static class SettingsLocks
                 var all = JsonSerializer.Deserialize<Dictionary<string, SettingsLock>>(File.ReadAllText(store));
                 if (all != null)
                 {
-                    foreach (var l in all.Values)
+                    foreach (var l in all.Values.Where(l => l is not null))
                         l.Values = new Dictionary<string, string>(l.Values ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
                     return new Dictionary<string, SettingsLock>(all, StringComparer.OrdinalIgnoreCase);
                 }
             }
         }
-        catch { /* corrupt store: no locks rather than a crashed surface */ }
+        catch when (!writing) { /* corrupt store: no locks rather than a crashed surface, and never written over */ }
         return new Dictionary<string, SettingsLock>(StringComparer.OrdinalIgnoreCase);
     }
 

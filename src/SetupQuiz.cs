@@ -74,7 +74,7 @@ namespace MidgardPlusLauncher.Core
                     new() {
                         Key = "same", Label = "Leave it as Iron Gate made it",
                         Values = new(StringComparer.OrdinalIgnoreCase) {
-                            ["Skill loss on death multiplier"] = "0",
+                            ["Skill loss on death multiplier"] = "1",
                         }},
                     new() {
                         Key = "hard", Label = "Harder than the game",

@@ -44,7 +44,8 @@ public partial class MainWindow
         page.Children.Add(Heading(Lang.S("Settings lock")));
         page.Children.Add(Row(Btn(Lang.S("Lock these settings"), () =>
         {
-            SettingsLocks.Save(lockId, SettingsLocks.Snapshot(_model.Entries, ValheimLocator.InstalledModVersion(_gamePath) ?? _model.ListVersion, DateTime.Now));
+            try { SettingsLocks.Save(lockId, SettingsLocks.Snapshot(_model.Entries, ValheimLocator.InstalledModVersion(_gamePath) ?? _model.ListVersion, DateTime.Now)); }
+            catch (Exception ex) { Status(Lang.S("The settings lock could not be saved: {0}", ex.Message)); }
             ShowPage(_page);
         })));
         if (locked is null) return;
@@ -58,6 +59,11 @@ public partial class MainWindow
                 Status(Lang.S("Put back {0}.", Lang.Count(SettingsLocks.Restore(locked, _model.Entries), "{0} setting", "{0} settings")) + Lang.S(NotSavedYet));
                 ShowPage(_page);
             }),
-            Btn(Lang.S("Forget the lock"), () => { SettingsLocks.Forget(lockId); ShowPage(_page); })));
+            Btn(Lang.S("Forget the lock"), () =>
+            {
+                try { SettingsLocks.Forget(lockId); }
+                catch (Exception ex) { Status(Lang.S("The settings lock could not be saved: {0}", ex.Message)); }
+                ShowPage(_page);
+            })));
     }
 }

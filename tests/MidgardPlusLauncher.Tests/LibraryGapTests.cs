@@ -135,6 +135,7 @@ public class LibraryGapTests
 
         var on = Preset.All().Single(p => p.Name == "Everything on");
         Assert.False(on.IsActive(entries));
+        Assert.False(Preset.All().First(p => p.Values.Count > 0 && !p.ToVanilla && !p.ToEverythingOn).IsActive([E("9 - Discord", "Post deaths", "Boolean", "true")]));
         Assert.Equal(1, on.ApplyTo(entries));
         Assert.Equal(new[] { "true", "3", "Big", "M", "true", "true", "ru" }, entries.Select(e => e.Value));
         Assert.Equal(new PresetChange("1 - Quality of Life", "Compass", "false", "true"),

@@ -77,6 +77,7 @@ public class PickerTests
         Assert.Equal("LeftShift + G", KeyNames.Normalize("LeftShift+g g"));
         Assert.Equal("", KeyNames.Normalize(" "));
         Assert.Null(KeyNames.Normalize("Ctrl + Banana"));
+        Assert.Equal(("Comma", "Semicolon", null), (KeyNames.Normalize(","), KeyNames.Normalize(" ; "), KeyNames.Normalize("+")));
         Assert.Equal("Alpha3", KeyNames.FromWpfKey("D3"));
         Assert.Equal("Keypad7", KeyNames.FromWpfKey("NumPad7"));
         Assert.Equal("LeftBracket", KeyNames.FromWpfKey("OemOpenBrackets"));

@@ -30,6 +30,13 @@ public class PresetStoreTests
         Assert.Equal("no room for another preset", PresetStore.LastSaveError);
         Assert.True(PresetStore.Save(id, new SavedPreset { Name = "P1" }, store));
         Assert.False(PresetStore.Save(id, new SavedPreset { Name = " \t " }, store));
+
+        File.WriteAllText(store, """{"folder:other": {"presets": [null, {"name": "Theirs"}]}}""");
+        Assert.True(PresetStore.Save(id, new SavedPreset { Name = "Mine" }, store));
+        Assert.Equal("Theirs", Assert.Single(PresetStore.List("folder:other", store)).Name);
+        File.WriteAllText(store, "{ not json");
+        Assert.False(PresetStore.Save(id, new SavedPreset { Name = "Mine" }, store));
+        Assert.Equal("{ not json", File.ReadAllText(store));
     }
 
     [Fact]
@@ -117,5 +124,11 @@ public class PresetStoreTests
         Assert.True(SettingsLocks.Forget(id, store));
         Assert.Null(SettingsLocks.Load(id, store));
         Assert.False(SettingsLocks.Forget(id, store));
+
+        File.WriteAllText(store, "{\"other\": {\"values\": {\"a\": \"1\"}}, \"broken\": 5}");
+        Assert.Null(SettingsLocks.Load("other", store));
+        Assert.ThrowsAny<Exception>(() => SettingsLocks.Save(id, pinned, store));
+        Assert.ThrowsAny<Exception>(() => SettingsLocks.Forget("other", store));
+        Assert.EndsWith("\"broken\": 5}", File.ReadAllText(store));
     }
 }

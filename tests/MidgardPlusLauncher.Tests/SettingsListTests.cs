@@ -79,5 +79,7 @@ public class SettingsListTests
         Assert.Equal(inKey, SettingSearch.Find(all, "teleport")[0].Entry);
         Assert.Empty(SettingSearch.Find(all, "portal stamina"));
         Assert.Empty(SettingSearch.Find(all, ""));
+        var plural = new ConfigEntry { Section = "3 - Building", Key = "Free pieces" };
+        Assert.Equal(plural, Assert.Single(SettingSearch.Find([plural], "piece")).Entry);
     }
 }

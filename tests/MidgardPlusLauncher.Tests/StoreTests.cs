@@ -12,6 +12,7 @@ public class StoreTests
         Assert.Equal(2, SetupQuiz.ApplyTo(entries, picked));
         Assert.Equal(("true", "2400"), (entries[0].Value, entries[1].Value));
         Assert.Empty(SetupQuiz.Decide(new Dictionary<string, string> { ["who"] = "alone" }));
+        Assert.Equal("1", SetupQuiz.Decide(new Dictionary<string, string> { ["fights"] = "same" })["Skill loss on death multiplier"]);
     }
 
     [Fact]
