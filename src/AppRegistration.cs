@@ -167,7 +167,7 @@ public static class AppRegistration
         if (key is not null)
         {
             key.SetValue("DisplayName", AppName);
-            key.SetValue("DisplayVersion", Version);
+            key.SetValue("DisplayVersion", InstalledVersion is { } installed && VersionOrder.IsNewer(installed, Version) ? installed : Version);
             key.SetValue("Publisher", Publisher);
             key.SetValue("DisplayIcon", $"{InstalledExe},0");
             key.SetValue("InstallLocation", InstallDir);

@@ -836,7 +836,7 @@ public static class FeatureCatalog
             var dependents = new List<ConfigEntry> { address };
             foreach (var key in def.Related)
             {
-                var dependent = Find(list, key, null);
+                var dependent = Find(list, key, def.Section);
                 if (dependent != null && !dependents.Contains(dependent))
                 {
                     dependents.Add(dependent);

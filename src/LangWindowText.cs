@@ -343,7 +343,7 @@ public static partial class Lang
         t["Game's size ({0})"] = "Размер игры ({0})";
         t["Game's size"] = "Размер игры";
         t["{0} did not read back the way it was written."] = "{0} прочитался не так, как был записан.";
-        t[" and recorded {0} in the settings lock"] = " и записано {0} в блокировку настроек";
+        t[" and recorded {0} in the settings lock"] = " и в блокировку настроек записано: {0}";
         t[" but {0} could not be read, so the mod may put its own values back; delete it, or switch Lock settings between updates off and on again"] = " но {0} не удалось прочитать, так что мод может вернуть свои значения; удали его или выключи и снова включи Lock settings between updates";
         t[" but {0} could not be written, so the mod may put its own values back"] = " но {0} не удалось записать, так что мод может вернуть свои значения";
         t["The settings lock on that server was told about {0} too."] = "Блокировке настроек на том сервере тоже сообщено о {0}.";

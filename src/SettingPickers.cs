@@ -277,14 +277,14 @@ public static class SettingPickers
             && columns > 0 && rows > 0;
     }
 
-    // Suggestions are sizes at least as wide as the game's own size, so a bigger setting
+    // Suggestions are sizes at least as wide and as tall as the game's own size, so a bigger setting
     // can never be beaten into a container smaller than the original.
     public static List<string> ContainerPresets(string key)
     {
-        if (!ContainerGameSizes.TryGetValue(key, out var game) || !TryParseSize(game, out var gameColumns, out _))
+        if (!ContainerGameSizes.TryGetValue(key, out var game) || !TryParseSize(game, out var gameColumns, out var gameRows))
             return new List<string>();
         return ContainerPresetSizes
-            .Where(s => TryParseSize(s, out var c, out _) && c >= gameColumns && !string.Equals(s, game, StringComparison.OrdinalIgnoreCase))
+            .Where(s => TryParseSize(s, out var c, out var r) && c >= gameColumns && r >= gameRows && !string.Equals(s, game, StringComparison.OrdinalIgnoreCase))
             .ToList();
     }
 
@@ -299,7 +299,7 @@ public static class SettingPickers
         var clean = (text ?? "").Trim();
         if (clean.Length == 0 || string.Equals(clean, GameSizeLabel(key), StringComparison.OrdinalIgnoreCase) || string.Equals(clean, "Game's size", StringComparison.OrdinalIgnoreCase) || string.Equals(clean, Lang.S("Game's size"), StringComparison.OrdinalIgnoreCase))
             return true;
-        if (!TryParseSize(clean, out var columns, out var rows)) return false;
+        if (!TryParseSize(clean, out var columns, out var rows) || columns > MaxContainerColumns || rows > MaxContainerRows) return false;
         value = $"{columns}x{rows}";
         return true;
     }

@@ -85,7 +85,7 @@ public static class SettingsFile
                         if (choice.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(choice.GetString()))
                             entry.Choices.Add(choice.GetString()!);
                 entry.Description = Readable(entry.Description, entry,
-                    item.TryGetProperty("min", out _), entry.Choices.Count > 0);
+                    entry.Min is not null || entry.Max is not null, entry.Choices.Count > 0);
                 entries.Add(entry);
             }
             return entries.Count == 0 ? null : new Loaded(version, entries);

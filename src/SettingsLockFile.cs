@@ -146,7 +146,7 @@ public static class SettingsLockFile
     /// message.</summary>
     public static string Line(LockNote note) => note.Outcome switch
     {
-        LockOutcome.Updated => Lang.S(" and recorded {0} in the settings lock", note.Updated),
+        LockOutcome.Updated => Lang.S(" and recorded {0} in the settings lock", Lang.Count(note.Updated, "{0} setting", "{0} settings")),
         LockOutcome.Unreadable => Lang.S(" but {0} could not be read, so the mod may put its own values back; delete it, or switch Lock settings between updates off and on again", FileName),
         LockOutcome.CouldNotWrite => Lang.S(" but {0} could not be written, so the mod may put its own values back", FileName),
         _ => "",

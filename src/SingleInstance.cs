@@ -135,13 +135,14 @@ public static class SingleInstance
         long deadline = Environment.TickCount64 + findMs;
         while (true)
         {
-            foreach (var other in Process.GetProcessesByName(self.ProcessName))
+            var others = Process.GetProcessesByName(self.ProcessName);
+            foreach (var other in others)
             {
                 try
                 {
                     if (other.Id == self.Id || other.SessionId != self.SessionId) continue;
                     nint window = other.MainWindowHandle;
-                    if (window != 0 && IsWindowVisible(window)) return Bring(window, other.Id);
+                    if (window != 0 && IsWindowVisible(window)) { int pid = other.Id; foreach (var rest in others) rest.Dispose(); return Bring(window, pid); }
                 }
                 catch { }
                 finally { other.Dispose(); }

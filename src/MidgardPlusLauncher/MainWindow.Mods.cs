@@ -128,12 +128,13 @@ public partial class MainWindow
         {
             page.Children.Add(Line(profile.Manager + ": " + profile.Name, "Gold", 14));
             page.Children.Add(Line(Lang.Count(profile.Importable, "{0} mod to import", "{0} mods to import"), "Muted"));
-            page.Children.Add(Row(Btn(Lang.S("Import"), () =>
+            page.Children.Add(Row(Btn(Lang.S("Import"), async () =>
             {
                 Busy(true, Lang.S("Importing {0}", profile.Name), "");
                 try
                 {
-                    var result = ProfileImport.Import(_gamePath, profile, Progress());
+                    var progress = Progress();
+                    var result = await Task.Run(() => ProfileImport.Import(_gamePath, profile, progress));
                     Busy(false, "", "");
                     Status(Lang.S("Imported {0}, skipped {1}, failed {2}, added {3} config files.", result.Installed, result.Skipped, result.Failed, result.Configs));
                     if (ProfileImport.Report(result) is { Length: > 0 } report)

@@ -57,7 +57,7 @@ public partial class MainWindow : Window
             await new ModInstaller().InstallAsync(_gamePath, progress);
 
             Busy(false, "", "");
-            bool serverInstall = ValheimLocator.IsServerFolder(_gamePath) && !ValheimLocator.IsClientFolder(_gamePath);
+            bool serverInstall = forServer;
             UseGame(_gamePath);
             Status(Lang.T(serverInstall ? "status.installDone.server" : "status.installDone.game"));
 

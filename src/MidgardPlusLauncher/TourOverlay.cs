@@ -296,6 +296,8 @@ public sealed class TourOverlay
                 break;
             case Key.Enter:
             case Key.Right:
+                // Enter on Skip or Back is that button's own.
+                if (e.Key == Key.Enter && (Keyboard.FocusedElement == _skip || Keyboard.FocusedElement == _back)) break;
                 e.Handled = true;
                 NextPressed?.Invoke();
                 break;

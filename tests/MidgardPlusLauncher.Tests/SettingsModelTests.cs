@@ -45,7 +45,7 @@ public class SettingsModelTests
         model.Save();
 
         Assert.StartsWith("Saved 1 setting to ", said);
-        Assert.EndsWith(" and recorded 1 in the settings lock", said);
+        Assert.EndsWith(" and recorded 1 setting in the settings lock", said);
         var backups = Directory.GetFiles(Path.Combine(game, "BepInEx", "config", "midgardplus-backups"));
         Assert.Equal("[1 - A]\nAlpha = false\n", File.ReadAllText(Assert.Single(backups)));
         Assert.Equal(new[] { ("Alpha", "true"), ("Beta", "2") }, BepInExConfig.Load(model.CfgPath).Entries.Select(e => (e.Key, e.Value)));
