@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Sourced by tests/run.sh: real SFTP (openssh-server, internal-sftp) and FTP (vsftpd) servers on
 # 127.0.0.1 for the rented-server tests, each with a config and a port of its own, and a test
-# account with a password. vsftpd also offers FTPS (explicit TLS) with a self-signed certificate. Needs root. The caller stops them by the process ids in "pids".
+# account with a password. Needs root. The caller stops them by the process ids in "pids".
+# vsftpd also offers FTPS (explicit TLS) with a self-signed certificate.
 need=()
 [ -x /usr/sbin/sshd ] || need+=(openssh-server)
 [ -x /usr/sbin/vsftpd ] || need+=(vsftpd)
