@@ -2,7 +2,7 @@ using System.IO.Compression;
 
 namespace MidgardPlusLauncher.Tests;
 
-public class LibraryGapTests
+public class LibraryTests
 {
     static ConfigEntry E(string section, string key, string type, string value, string? vanilla = null) =>
         new() { Section = section, Key = key, TypeName = type, DefaultValue = value, Value = value, OriginalValue = value, VanillaValue = vanilla };
