@@ -827,13 +827,13 @@ public static class FeatureCatalog
         var states = new List<FeatureState>();
         foreach (var def in All)
         {
-            var address = Find(list, def.Key, def.Section);
-            if (address == null)
+            var main = Find(list, def.Key, def.Section);
+            if (main == null)
             {
                 continue;
             }
 
-            var dependents = new List<ConfigEntry> { address };
+            var dependents = new List<ConfigEntry> { main };
             foreach (var key in def.Related)
             {
                 var dependent = Find(list, key, def.Section);
@@ -843,7 +843,7 @@ public static class FeatureCatalog
                 }
             }
 
-            states.Add(new FeatureState(def, address, dependents, dependents.Any(e => fresh.Contains(WhatsNew.Id(e)))));
+            states.Add(new FeatureState(def, main, dependents, dependents.Any(e => fresh.Contains(WhatsNew.Id(e)))));
         }
 
         return states;

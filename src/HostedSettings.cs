@@ -99,8 +99,8 @@ public static class HostedSettings
     public static SettingsPushResult Push(IRemoteFiles remote, string folder, IEnumerable<ConfigEntry> mine)
     {
         string modFolder = HostedInstaller.Probe(remote, folder).Folder;
-        string relative = HostedInstaller.Join(modFolder, ConfigRelative);
-        string? serverText = remote.ReadText(relative);
+        string configPath = HostedInstaller.Join(modFolder, ConfigRelative);
+        string? serverText = remote.ReadText(configPath);
         List<ConfigEntry> sent = mine.Where(Sendable).ToList();
         string merged = Merge(serverText, sent, out int changed, out int added, out int unchanged);
 
@@ -115,11 +115,11 @@ public static class HostedSettings
         if (serverText is not null)
         {
             using MemoryStream stream = new(utf8.GetBytes(serverText));
-            remote.Upload(stream, relative + ".launcher-backup");
+            remote.Upload(stream, configPath + ".launcher-backup");
         }
         using (MemoryStream stream = new(utf8.GetBytes(merged)))
         {
-            remote.Upload(stream, relative);
+            remote.Upload(stream, configPath);
         }
 
         LockNote note = RecordInLock(remote, modFolder, sent);
@@ -128,9 +128,9 @@ public static class HostedSettings
 
     public static LockNote RecordInLock(IRemoteFiles remote, string folder, IEnumerable<ConfigEntry> sent)
     {
-        string relative = HostedInstaller.Join(folder, LockRelative);
+        string lockPath = HostedInstaller.Join(folder, LockRelative);
         string? text;
-        try { text = remote.ReadText(relative); }
+        try { text = remote.ReadText(lockPath); }
         catch (Exception) { return new LockNote(LockOutcome.Unreadable, 0, ""); }
         if (text is null) return LockNote.None;
         string updated = SettingsLockFile.Rewrite(text, SettingsLockFile.Written(sent),
@@ -140,7 +140,7 @@ public static class HostedSettings
         try
         {
             using MemoryStream stream = new(new UTF8Encoding(false).GetBytes(updated));
-            remote.Upload(stream, relative);
+            remote.Upload(stream, lockPath);
         }
         catch (Exception) { return new LockNote(LockOutcome.CouldNotWrite, 0, plugin); }
         return new LockNote(LockOutcome.Updated, updatedCount, plugin);

@@ -539,8 +539,8 @@ public static partial class Lang
         if (Current == Russian && RuPlural.TryGetValue(englishMany, out var forms) && forms.Length == 3)
         {
             string form = PluralForm(Russian, n);
-            string one = form == "one" ? forms[0] : form == "few" ? forms[1] : forms[2];
-            return Format(one, n);
+            string sentence = form == "one" ? forms[0] : form == "few" ? forms[1] : forms[2];
+            return Format(sentence, n);
         }
         return Format(n == 1 ? englishOne : englishMany, n);
     }

@@ -97,9 +97,9 @@ public sealed class PluginScan
         var fullName = marker?.FullName ?? (thunderstore ? folder : null);
         var name = manifestName
             ?? (fullName != null ? fullName[(fullName.LastIndexOf('-') + 1)..] : folder);
-        var author = name.Replace('_', ' ');
+        var displayName = name.Replace('_', ' ');
         var version = IsKnown(marker?.Version) ? marker!.Version : manifestVer ?? DllVersion(dir);
-        return new(dir, author, true, fullName, version, manifestDesc ?? "", dlls, marker != null,
+        return new(dir, displayName, true, fullName, version, manifestDesc ?? "", dlls, marker != null,
             folder.Equals("MidgardPlus", StringComparison.OrdinalIgnoreCase));
     }
 

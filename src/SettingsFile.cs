@@ -15,7 +15,7 @@ public static class SettingsFile
     // The range a description states in its own text: `new ConfigDescription("Y", new
     // AcceptableValueRange<float>(22f,30f))`. Read here for entries whose file gives no range
     // of its own.
-    private static readonly Regex Number = new(@"AcceptableValueRange<\w+>\(\s*(-?[0-9.]+)[fdm]?\s*,\s*(-?[0-9.]+)[fdm]?\s*\)", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex ValueRange = new(@"AcceptableValueRange<\w+>\(\s*(-?[0-9.]+)[fdm]?\s*,\s*(-?[0-9.]+)[fdm]?\s*\)", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     // The description is its own first argument; what it is there is escaped the way a C# string
     // literal escapes its characters.
     private static readonly Regex Described = new(@"^new ConfigDescription\(""((?:[^""\\]|\\.)*)""", RegexOptions.Compiled | RegexOptions.CultureInvariant);
@@ -103,7 +103,7 @@ public static class SettingsFile
     {
         var shape = Described.Match(description);
         if (!shape.Success) return description;
-        var range = Number.Match(description);
+        var range = ValueRange.Match(description);
         if (!hadRange && range.Success)
         {
             e.Min = double.Parse(range.Groups[1].Value, CultureInfo.InvariantCulture);

@@ -73,10 +73,10 @@ public static class ValheimProcesses
                 return null;
             case "unitycrashhandler64":
             case "unitycrashhandler32":
-                bool beside = Has(folder, "valheim_server.exe", fileExists);
-                bool forServer = Has(folder, "valheim.exe", fileExists);
-                if (!beside && !forServer) return null;
-                return new(p.Id, ValheimProcessKind.CrashHandler, normal, p.Path, p.CommandLine, beside && !forServer);
+                bool besideServer = Has(folder, "valheim_server.exe", fileExists);
+                bool besideGame = Has(folder, "valheim.exe", fileExists);
+                if (!besideServer && !besideGame) return null;
+                return new(p.Id, ValheimProcessKind.CrashHandler, normal, p.Path, p.CommandLine, besideServer && !besideGame);
             case "cmd":
                 var script = ScriptPath(p.CommandLine);
                 if (script is not null && fileExists(script) && Has(Path.GetDirectoryName(script), "valheim_server.exe", fileExists))
@@ -359,8 +359,8 @@ public static class ValheimProcesses
     public static async Task<StopResult> StopServerSafelyAsync(ValheimProcess server, TimeSpan wait)
     {
         if (IsGone(server)) return new(server, StopOutcome.Gone, Lang.S("{0} was already stopped", Label(server)));
-        var sent = await Task.Run(() => SendCtrlC(server.Id));
-        if (sent is not null) return new(server, StopOutcome.NoSafeWay, sent);
+        var refusal = await Task.Run(() => SendCtrlC(server.Id));
+        if (refusal is not null) return new(server, StopOutcome.NoSafeWay, refusal);
         if (await WaitGone(server, wait))
             return new(server, StopOutcome.ClosedNicely, Lang.S("{0} saved and stopped after Ctrl+C", Label(server)));
         return new StopResult(server, StopOutcome.StillRunning,
@@ -418,13 +418,13 @@ public static class ValheimProcesses
             // end it too.
             SetConsoleCtrlHandler(IntPtr.Zero, true);
             var sent = GenerateConsoleCtrlEvent(0, 0);
-            var err0 = sent ? 0 : Marshal.GetLastWin32Error();
+            var sendError = sent ? 0 : Marshal.GetLastWin32Error();
             FreeConsole();
             // Give the server time to receive the event before the
             // launcher stops ignoring Ctrl+C.
             Thread.Sleep(2000);
             SetConsoleCtrlHandler(IntPtr.Zero, false);
-            return sent ? null : Lang.S("Windows would not send Ctrl+C to the server (error {0})", err0);
+            return sent ? null : Lang.S("Windows would not send Ctrl+C to the server (error {0})", sendError);
         }
     }
 
