@@ -145,7 +145,7 @@ public static class AdminList
             {
                 if (raw.TrimStart().StartsWith("rem", StringComparison.OrdinalIgnoreCase)) continue;
                 if (raw.IndexOf("valheim_server", StringComparison.OrdinalIgnoreCase) < 0) continue;
-                var saveDir = ValheimProcesses.ParseServerArgs(raw).Item2;
+                var saveDir = ValheimProcesses.ParseServerArgs(raw).SaveDir;
                 if (saveDir != null) return saveDir;
             }
         }
@@ -159,7 +159,7 @@ public static class AdminList
     public static string PathFor(string serverFolder, string userProfile, string? runningCommandLine = null) =>
         Path.Combine(
             ValheimProcesses.SaveDirFor(
-                ValheimProcesses.ParseServerArgs(runningCommandLine).Item2 ?? SaveDirArgFromScripts(serverFolder),
+                ValheimProcesses.ParseServerArgs(runningCommandLine).SaveDir ?? SaveDirArgFromScripts(serverFolder),
                 serverFolder,
                 userProfile),
             FileName);

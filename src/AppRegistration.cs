@@ -214,7 +214,7 @@ public static class AppRegistration
         try
         {
             // Nothing is replaced while an update feed is set.
-            var feed = Environment.GetEnvironmentVariable("MIDGARDPLUS_LAUNCHER_FEED");
+            var feed = Environment.GetEnvironmentVariable(SelfUpdate.FeedOverrideVariable);
             if (!string.IsNullOrEmpty(feed)) return null;
 
             var was = InstalledVersion;

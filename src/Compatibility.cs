@@ -16,7 +16,7 @@ public static class Compatibility
     public static IReadOnlyList<OverlapHit> FindOverlaps(ModFacts mod)
     {
         // Never look for conflicts inside the launcher's own files, or it reports on itself.
-        if (string.Equals(mod.FullName, "SoldeTo-MidgardPlus", StringComparison.OrdinalIgnoreCase)
+        if (string.Equals(mod.FullName, MidgardPlusFullName, StringComparison.OrdinalIgnoreCase)
             || string.Equals(mod.Name, "MidgardPlus", StringComparison.OrdinalIgnoreCase))
             return Array.Empty<OverlapHit>();
 
@@ -355,8 +355,6 @@ public static class Compatibility
     /// </summary>
     public static string ShortName(string fullName) =>
         fullName[(fullName.LastIndexOf('-') + 1)..].Replace('_', ' ');
-
-    /// <summary>One step-aside trigger: the installed package and the rule it fired.</summary>
 
     /// <summary>
     /// Whether a package is one the launcher manages itself. Jotunn, BepInEx and MidgardPlus

@@ -887,13 +887,8 @@ public static class FeatureCatalog
 
         var name = SettingSearch.Tokens(s.Feature.NameEn + " " + s.Feature.NameRu);
         var keys = SettingSearch.Tokens(string.Join(" ", s.Entries.Select(e => e.Key).Concat(s.Feature.AllKeys)));
-        string[] line;
-        string[] detail;
-        {
-            const string forEachSpan = " ";
-            line = SettingSearch.Tokens(string.Join(forEachSpan, s.Feature.LineEn, s.Feature.LineRu, s.Feature.Group, GroupName(s.Feature.Group)));
-            detail = SettingSearch.Tokens(string.Join(" ", s.Entries.Select(e => e.Description + " " + e.Group + " " + e.Section + " " + string.Join(" ", e.Choices))));
-        }
+        var line = SettingSearch.Tokens(string.Join(" ", s.Feature.LineEn, s.Feature.LineRu, s.Feature.Group, GroupName(s.Feature.Group)));
+        var detail = SettingSearch.Tokens(string.Join(" ", s.Entries.Select(e => e.Description + " " + e.Group + " " + e.Section + " " + string.Join(" ", e.Choices))));
 
         var score = 0;
         var direct = true;

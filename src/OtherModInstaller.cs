@@ -40,8 +40,8 @@ public static class OtherModInstaller
         if (string.IsNullOrWhiteSpace(fullName) || !FullNameRx.IsMatch(fullName)) return null;
 
         var seg = fullName[(fullName.LastIndexOf('-') + 1)..];
-        if (fullName.Equals("SoldeTo-MidgardPlus", StringComparison.OrdinalIgnoreCase)
-            || fullName.Equals("ValheimModding-Jotunn", StringComparison.OrdinalIgnoreCase)
+        if (fullName.Equals(Compatibility.MidgardPlusFullName, StringComparison.OrdinalIgnoreCase)
+            || fullName.Equals(Compatibility.JotunnFullName, StringComparison.OrdinalIgnoreCase)
             || seg.Equals("MidgardPlus", StringComparison.OrdinalIgnoreCase)
             || seg.StartsWith("BepInExPack", StringComparison.OrdinalIgnoreCase)) return null;
 
@@ -268,7 +268,7 @@ public static class OtherModInstaller
     /// </remarks>
     /// <param name="pack">The modpack this mod was installed with, or null.</param>
     /// <param name="packMods">The mods listed by the modpack this zip is, or null.</param>
-    public static OtherModInstaller.Marker InstallFromZip(string game, string fullName, string version,
+    public static Marker InstallFromZip(string game, string fullName, string version,
         string zipPath, string? pack = null, IReadOnlyList<string>? packMods = null)
     {
         var root = PluginFolderFor(game, fullName)
@@ -304,9 +304,8 @@ public static class OtherModInstaller
                 if (outRoot is null) { skipped++; continue; }
 
                 // Entry names are untrusted: a Thunderstore file can be named ..\..\something.
-                var parent = outRoot;
-                var dest = Path.GetFullPath(Path.Combine(parent, rel.Replace('/', Path.DirectorySeparatorChar)));
-                if (!dest.StartsWith(parent + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                var dest = Path.GetFullPath(Path.Combine(outRoot, rel.Replace('/', Path.DirectorySeparatorChar)));
+                if (!dest.StartsWith(outRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 { skipped++; continue; }
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 File.Copy(f, dest, overwrite: true);
@@ -314,7 +313,7 @@ public static class OtherModInstaller
             }
 
             Directory.CreateDirectory(root);
-            var marker = new OtherModInstaller.Marker(fullName, version, DateTimeOffset.Now, hasPatchers, skipped, pack, packMods);
+            var marker = new Marker(fullName, version, DateTimeOffset.Now, hasPatchers, skipped, pack, packMods);
             File.WriteAllText(Path.Combine(root, MarkerName),
                 JsonSerializer.Serialize(marker, new JsonSerializerOptions { WriteIndented = true }));
             return marker;
@@ -330,7 +329,7 @@ public static class OtherModInstaller
         try
         {
             var file = Path.Combine(folder, MarkerName);
-            return File.Exists(file) ? JsonSerializer.Deserialize<OtherModInstaller.Marker>(File.ReadAllText(file)) : null;
+            return File.Exists(file) ? JsonSerializer.Deserialize<Marker>(File.ReadAllText(file)) : null;
         }
         catch { return null; }
     }
@@ -392,7 +391,7 @@ public static class OtherModInstaller
     }
 
     /// <summary>Installed mods that came in with the pack <paramref name="packFullName"/>.</summary>
-    public static IReadOnlyList<(string Folder, OtherModInstaller.Marker Marker)> PackMembers(string game, string packFullName)
+    public static IReadOnlyList<(string Folder, Marker Marker)> PackMembers(string game, string packFullName)
     {
         var plugins = Path.Combine(game, "BepInEx", "plugins");
         var list = new List<(string, Marker)>();

@@ -38,8 +38,8 @@ public static class SettingVanilla
             SettingKind.Toggle => "false",
             SettingKind.Choice => e.Choices[0],
             // A multiplier's vanilla value is x1.
-            SettingKind.Number => e.Key.Contains("multiplier", StringComparison.OrdinalIgnoreCase) ? "1" : e.DefaultValue!,
-            _ => e.DefaultValue!,
+            SettingKind.Number => e.Key.Contains("multiplier", StringComparison.OrdinalIgnoreCase) ? "1" : e.DefaultValue,
+            _ => e.DefaultValue,
         };
     }
 

@@ -92,14 +92,13 @@ public sealed class ThunderstoreCatalog
             string.IsNullOrWhiteSpace(latest.DownloadUrl))
             return null;
 
-        var deps = (IReadOnlyList<string>?)latest.Dependencies;
         return known with
         {
             Version     = latest.VersionNumber,
             DownloadUrl = latest.DownloadUrl,
             Description = string.IsNullOrWhiteSpace(latest.Description)
                             ? known.Description : latest.Description.Trim(),
-            Dependencies = deps ?? known.Dependencies,
+            Dependencies = latest.Dependencies ?? known.Dependencies,
             Updated      = package.DateUpdated ?? known.Updated,
             IsDeprecated = package.IsDeprecated,
             Downloads    = Math.Max(known.Downloads, package.TotalDownloads),

@@ -22,6 +22,6 @@ public sealed record ValheimProcess(
 
     /// <summary>The world a server process was started with.</summary>
     public string? World => Kind == ValheimProcessKind.Server && CommandLine is not null
-        ? ValheimProcesses.ParseServerArgs(CommandLine).World ?? "Dedicated"
+        ? ValheimProcesses.ParseServerArgs(CommandLine).World ?? ValheimProcesses.DefaultWorld
         : null;
 }
