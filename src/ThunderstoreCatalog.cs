@@ -267,30 +267,30 @@ public sealed class ThunderstoreCatalog
         IReadOnlyList<ThunderstorePackage> thunderstore,
         IReadOnlyList<ThunderstorePackage> hexium)
     {
-        var merged = new List<ThunderstorePackage>(thunderstore);
+        var byKey = new List<ThunderstorePackage>(thunderstore);
         var index = new Dictionary<string, int>(StringComparer.Ordinal);
-        for (var i = 0; i < merged.Count; i++)
-            index[Squash(merged[i].Namespace) + "/" + Squash(merged[i].Name)] = i;
+        for (var i = 0; i < byKey.Count; i++)
+            index[Squash(byKey[i].Namespace) + "/" + Squash(byKey[i].Name)] = i;
 
         foreach (var hex in hexium)
         {
             var key = Squash(hex.Namespace) + "/" + Squash(hex.Name);
             if (!index.TryGetValue(key, out var at))
             {
-                index[key] = merged.Count;
-                merged.Add(hex);
+                index[key] = byKey.Count;
+                byKey.Add(hex);
             }
-            else if (Newer(hex.Version, merged[at].Version))
-                merged[at] = merged[at] with
+            else if (Newer(hex.Version, byKey[at].Version))
+                byKey[at] = byKey[at] with
                 {
                     Version      = hex.Version,
                     DownloadUrl  = hex.DownloadUrl,
-                    Description  = string.IsNullOrWhiteSpace(hex.Description) ? merged[at].Description : hex.Description,
+                    Description  = string.IsNullOrWhiteSpace(hex.Description) ? byKey[at].Description : hex.Description,
                     Dependencies = hex.Dependencies,
-                    Updated      = hex.Updated > merged[at].Updated ? hex.Updated : merged[at].Updated,
+                    Updated      = hex.Updated > byKey[at].Updated ? hex.Updated : byKey[at].Updated,
                 };
         }
-        return merged;
+        return byKey;
     }
 
     /// <summary>
